@@ -1,0 +1,172 @@
+using System;
+using System.Linq;
+
+using Zenvatix.Protocol.CompanionLink;
+
+namespace telbetia
+{
+    internal static class NowPlayingParser
+    {
+        public static NowPlayingInfo ParseNowPlaying(PlistDocument document)
+        {
+            var root = document["$top"] as OpackMap;
+            var objects = document["$objects"] as OpackContainer;
+
+            // This parser only works for list positions - basically
+            // the root object on down must be Dictionaries and
+            // referenced via id:X indirect references
+
+            if (root == null || objects == null)
+                throw new Exception("Not a now-playing plist");
+
+            var info = new NowPlayingInfo();
+            var invoke = ResolveReference(root["root"], objects) as OpackMap;
+
+            if (invoke == null)
+                return info;
+
+            info.Identifier = ResolveString(invoke, "identifier", objects);
+            info.CaptionsEnabled = ResolveBool(invoke, "captionsEnabled", objects);
+            info.ExpectsTimedMetadata = ResolveBool(invoke, "expectsTimedMetadata", objects);
+            info.HasValidCaptionOptions = ResolveBool(invoke, "hasValidCaptionOptions", objects);
+            info.ImageDataIsPlaceholder = ResolveBool(invoke, "imageDataIsPlaceholder", objects);
+            info.ImageData = ResolveData(invoke, "imageData", objects);
+            info.RawTimedMetadata = ResolveData(invoke, "rawTimedMetadata", objects);
+            info.PlaybackRate = ResolveDouble(invoke, "playbackRate", objects);
+            info.PlaybackState = ResolveInt(invoke, "playbackState", objects);
+            info.PlayerIdentifier = ResolveString(invoke, "playerIdentifier", objects);
+
+            var metaInfo = ResolveReference(invoke["metadata"], objects) as OpackMap;
+
+            if (metaInfo != null)
+            {
+                var metadata = info.Metadata;
+                metadata.AudioLanguage = ResolveString(metaInfo, "audioLanguage", objects);
+                metadata.BundleId = ResolveString(metaInfo, "bundleID", objects);
+                metadata.CanonicalId = ResolveString(metaInfo, "canonicalID", objects);
+                metadata.CurrentlyPlayingSongId = ResolveString(metaInfo, "currentlyPlayingSongID", objects);
+                metadata.Duration = ResolveDouble(metaInfo, "duration", objects);
+                metadata.EpisodeNumber = ResolveInt(metaInfo, "episodeNumber", objects);
+                metadata.EpisodeTitle = ResolveString(metaInfo, "episodeTitle", objects);
+                metadata.ExtendedDescription = ResolveString(metaInfo, "extendedDescription", objects);
+                metadata.Genre = ResolveString(metaInfo, "genre", objects);
+                metadata.ImageUrlTemplate = ResolveString(metaInfo, "imageURLTemplate", objects);
+                metadata.IsAppleOriginal = ResolveBool(metaInfo, "isAppleOriginal", objects);
+                metadata.ITunesStoreIdentifier = ResolveString(metaInfo, "iTunesStoreIdentifier", objects);
+                metadata.Kind = ResolveInt(metaInfo, "kind", objects);
+                metadata.MainContentStartTime = ResolveDouble(metaInfo, "mainContentStartTime", objects);
+                metadata.ProductPageUrl = ResolveString(metaInfo, "productPageURL", objects);
+                metadata.ProgramId = ResolveString(metaInfo, "programID", objects);
+                metadata.RatingDescription = ResolveString(metaInfo, "ratingDescription", objects);
+                metadata.ReleaseDate = ResolveString(metaInfo, "releaseDate", objects);
+                metadata.RottenTomatoesReview = ResolveString(metaInfo, "rottenTomatoesReview", objects);
+                metadata.SeasonNumber = ResolveInt(metaInfo, "seasonNumber", objects);
+                metadata.ShowId = ResolveString(metaInfo, "showID", objects);
+                metadata.ShowProductPageUrl = ResolveString(metaInfo, "showProductPageURL", objects);
+                metadata.TimeOffset = ResolveDouble(metaInfo, "timeOffset", objects);
+                metadata.Timestamp = ResolveDouble(metaInfo, "timestamp", objects);
+                metadata.Title = ResolveString(metaInfo, "title", objects);
+            }
+
+            return info;
+        }
+
+        private static OpackNode ResolveReference(OpackNode info, OpackContainer objects)
+        {
+            UidValue uid = info as UidValue;
+
+            if (uid == null)
+                return info;
+
+            int offset = uid.GetData();
+
+            if (offset < 0 || offset >= objects.Count())
+                return null;
+
+            return objects[offset];
+        }
+
+        private static bool IsNullReference(OpackNode value)
+        {
+            var text = value as ValueNode<string>;
+            return text != null && text.GetValue() == "$null";
+        }
+
+        private static string ResolveString(OpackMap info, string key, OpackContainer objects)
+        {
+            var result = ResolveReference(info[key], objects);
+
+            if (IsNullReference(result))
+                return null;
+
+            var text = result as ValueNode<string>;
+
+            if (text == null)
+                return null;
+
+            return text.GetValue();
+        }
+
+        private static bool? ResolveBool(OpackMap info, string key, OpackContainer objects)
+        {
+            var result = ResolveReference(info[key], objects);
+
+            if (IsNullReference(result))
+                return null;
+
+            var flag = result as ValueNode<bool>;
+
+            if (flag == null)
+                return null;
+
+            return flag.GetValue();
+        }
+
+        private static int? ResolveInt(OpackMap info, string key, OpackContainer objects)
+        {
+            var result = ResolveReference(info[key], objects);
+
+            if (IsNullReference(result))
+                return null;
+
+            var parsed = result as ValueNode<int>;
+            if (parsed != null) return parsed.GetValue();
+
+            var dParsed = result as ValueNode<double>;
+            if (dParsed == null) return null;
+
+            return (int)dParsed.GetValue();
+        }
+
+        private static double? ResolveDouble(OpackMap info, string key, OpackContainer objects)
+        {
+            var result = ResolveReference(info[key], objects);
+
+            if (IsNullReference(result))
+                return null;
+
+            var dParsed = result as ValueNode<double>;
+            if (dParsed != null) return dParsed.GetValue();
+
+            var parsed = result as ValueNode<int>;
+            if (parsed == null) return null;
+
+            return (double)parsed.GetValue();
+        }
+
+        private static byte[] ResolveData(OpackMap info, string key, OpackContainer objects)
+        {
+            var result = ResolveReference(info[key], objects);
+
+            if (IsNullReference(result))
+                return null;
+
+            var blob = result as ByteBuffer;
+
+            if (blob == null)
+                return null;
+
+            return blob.GetData();
+        }
+    }
+}

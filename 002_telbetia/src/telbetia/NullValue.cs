@@ -1,0 +1,25 @@
+using Crestron.SimplSharp;
+using Crestron.SimplSharp.CrestronSockets;
+
+namespace telbetia
+{
+    internal sealed class NullValue : OpackNode
+    {
+        public NullValue() { }
+
+        public override string ToString()
+        {
+            return "Null";
+        }
+
+        public override bool Equals(OpackNode other)
+        {
+            var nul = other as NullValue;
+
+            if (nul == null)
+                return false;
+
+            return true;
+        }
+    }
+}

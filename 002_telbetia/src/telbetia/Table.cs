@@ -1,0 +1,2 @@
+namespace telbetia{
+internal static partial class Table{internal static Slot[][]Entries;}}
