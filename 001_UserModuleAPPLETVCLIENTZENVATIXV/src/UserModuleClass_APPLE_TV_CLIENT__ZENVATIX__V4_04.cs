@@ -2,16 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using Crestron.SimplSharp;                          	// For Basic SIMPL# Classes
-using Crestron.SimplSharpPro;                       	// For Basic SIMPL#Pro classes
-using Crestron.SimplSharpPro.CrestronThread;        	// For Threading
-using Crestron.SimplSharpPro.Diagnostics;		    	// For System Monitor Access
-using Crestron.SimplSharpPro.DeviceSupport;         	// For Generic Device Support
-using Crestron.SimplSharpPro.EthernetCommunication;
 using System.IO;                                    	// For File I/O
 using Zenvatix.SimplSharp.CompanionLink;				// For CompanionLink library
 using Crestron.Logos.SplusLibrary;
 using Crestron.Logos.SplusObjects;
-using Amib.Threading;
 
 namespace UserModule_APPLE_TV_CLIENT__ZENVATIX__V4_04
 {

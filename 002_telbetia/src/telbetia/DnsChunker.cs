@@ -139,3 +139,23 @@ namespace telbetia
         }
     }
 }
+
+namespace telbetia
+{
+    /// <summary>
+    /// One TLV8 item: its type, its length and its value, joined over fragments.
+    /// </summary>
+    internal sealed class DnsChunk
+    {
+        public int Type;
+        public int Size;
+        public byte[] Value;
+    }
+
+    internal enum OPACKState
+    {
+        ExpectingType,
+        ExpectingSize,
+        ExpectingData
+    }
+}

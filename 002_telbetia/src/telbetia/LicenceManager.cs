@@ -302,14 +302,14 @@ namespace telbetia
                 if (code == 200 && response.L != null)
                 {
                     record.f(LicenceStatus.Valid);
-                    record.f(response.L.R);
-                    record.f(response.L.f.HasValue);
+                    record.f(response.L.Count);
+                    record.f(response.L.ValidTo.HasValue);
 
                     if (record.kd())
                     {
                         // Expiry arrives as Unix seconds. FromUnixSeconds maps values a year or
                         // more ahead to DateTime.MaxValue.
-                        record.f(FromUnixSeconds(response.L.f.Value));
+                        record.f(FromUnixSeconds(response.L.ValidTo.Value));
                     }
 
                     if (Instance().IsTrialActive())

@@ -25,10 +25,10 @@ namespace telbetia
 			LicenceManager.SetLimitEnabled(limitEnabled);
 			LicenceManager.TrialEnabled = trialEnabled;
 			LicenceManager ins = LicenceManager.Instance();
-			ins.SetAccountsUpdated((EventHandler<StateChangedEventArgs>)Delegate.Combine(ins.GetStateChanged(), new EventHandler<StateChangedEventArgs>(OnLicenceStateChanged)));
+			ins.SetStateChanged((EventHandler<StateChangedEventArgs>)Delegate.Combine(ins.GetStateChanged(), new EventHandler<StateChangedEventArgs>(OnLicenceStateChanged)));
 			LicenceManager ins2 = LicenceManager.Instance();
 			ins2.SetLimitExceeded((EventHandler)Delegate.Combine(ins2.GetLimitExceeded(), new EventHandler(OnLimitExceeded)));
-			SetValid(LicenceManager.Instance().IncrementCallCount());
+			SetValid(LicenceManager.Instance().IncrementCallCount() <= LicenceManager.Instance().GetLicenceCount() && LicenceManager.Instance().IsLicenced());
 		}
 
 		public EventHandler<StateChangedEventArgs> GetChangeHandler()
@@ -114,7 +114,7 @@ namespace telbetia
 
 			if (LicenceManager.Instance().GetLicenceStatus() == LicenceStatus.LicenceRevoked)
 			{
-				DebugLogger.LogError(LicenceManager.GetProductId(), "ApplyOfflineKey", "Offline key verification failed - Licence is revoked", new object[0]);
+				Logger.f(LicenceManager.GetProductId(), "ApplyOfflineKey", "Offline key verification failed - Licence is revoked", new object[0]);
 				return;
 			}
 
@@ -136,17 +136,17 @@ namespace telbetia
 
 			if (a == csv)
 			{
-				DebugLogger.LogNotice(LicenceManager.GetProductId(), "ApplyOfflineKey", "Offline key applied successfully!", new object[0]);
+				Logger.L(LicenceManager.GetProductId(), "ApplyOfflineKey", "Offline key applied successfully!", new object[0]);
 				if (LicenceManager.Instance().IsTrialActive())
 				{
-					DebugLogger.LogNotice(LicenceManager.GetProductId(), "TrialState", "Elevating from trial state to valid offline key.", new object[0]);
+					Logger.L(LicenceManager.GetProductId(), "TrialState", "Elevating from trial state to valid offline key.", new object[0]);
 					LicenceManager.Instance().StopTrial();
 				}
 				SetValid(true);
 				LicenceManager.Instance().RecordOfflineKey(csv);
 				return;
 			}
-			DebugLogger.LogNotice(LicenceManager.GetProductId(), "ApplyOfflineKey", "Invalid offline key entered [{0}] for MAC Address : {1}", new object[] { csv, LicenceManager.Instance().GetMacAddress() });
+			Logger.L(LicenceManager.GetProductId(), "ApplyOfflineKey", "Invalid offline key entered [{0}] for MAC Address : {1}", new object[] { csv, LicenceManager.Instance().GetMacAddress() });
 			LicenceManager.Instance().StartTrialIfNeeded();
 			SetValid(false);
 		}
@@ -163,13 +163,13 @@ namespace telbetia
 
 		private void OnLimitExceeded(object sender, EventArgs args)
 		{
-			SetValid(LicenceManager.Instance().IncrementCallCount());
+			SetValid(LicenceManager.Instance().IncrementCallCount() <= LicenceManager.Instance().GetLicenceCount() && LicenceManager.Instance().IsLicenced());
 		}
 
 		public void Dispose()
 		{
 			LicenceManager ins = LicenceManager.Instance();
-			ins.SetAccountsUpdated((EventHandler<StateChangedEventArgs>)Delegate.Remove(ins.GetStateChanged(), new EventHandler<StateChangedEventArgs>(OnLicenceStateChanged)));
+			ins.SetStateChanged((EventHandler<StateChangedEventArgs>)Delegate.Remove(ins.GetStateChanged(), new EventHandler<StateChangedEventArgs>(OnLicenceStateChanged)));
 			LicenceManager ins2 = LicenceManager.Instance();
 			ins2.SetLimitExceeded((EventHandler)Delegate.Remove(ins2.GetLimitExceeded(), new EventHandler(OnLimitExceeded)));
 			LicenceManager.Instance().ResetCallCount();

@@ -1,2 +1,2 @@
 namespace telbetia{
-internal static partial class Table{internal static Slot[][]Entries;}}
+internal static partial class Table{internal static RecordTripleSet[][]Entries;}}

@@ -6,25 +6,25 @@ namespace telbetia
 
     internal struct RecordQuadSet
     {
-        public g Primary;
-        public g Secondary;
-        public g Tertiary;
-        public g Quaternary;
+        public ValueSet Primary;
+        public ValueSet Secondary;
+        public ValueSet Tertiary;
+        public ValueSet Quaternary;
     }
 
     internal struct RecordQuadSetAlt
     {
-        public g Primary;
-        public g Secondary;
-        public g Tertiary;
-        public g Quaternary;
+        public ValueSet Primary;
+        public ValueSet Secondary;
+        public ValueSet Tertiary;
+        public ValueSet Quaternary;
     }
 
     internal struct RecordTripleSet
     {
-        public g Primary;
-        public g Secondary;
-        public g Tertiary;
+        public ValueSet Primary;
+        public ValueSet Secondary;
+        public ValueSet Tertiary;
     }
 
     internal struct FixedSlots16<T>
@@ -196,7 +196,7 @@ namespace telbetia
 
     internal interface IDataValidator
     {
-        void Load(byte[] data);
-        bool Validate();
+        void SendAsync(byte[] data);
+        bool IsConnected();
     }
 }

@@ -40,3 +40,43 @@ namespace Zenvatix.SimplSharp.CompanionLink
         Custom = 1
     }
 }
+
+namespace Zenvatix.SimplSharp.CompanionLink
+{
+    /// <summary>
+    /// HID button codes sent in "_hidC"; TV is the Home button.
+    /// </summary>
+    public enum HidCommand
+    {
+        Up = 1,
+        Down = 2,
+        Left = 3,
+        Right = 4,
+        Menu = 5,
+        Select = 6,
+        TV = 7,
+        VolumeUp = 8,
+        VolumeDown = 9,
+        Siri = 10,
+        Screensaver = 11,
+        Sleep = 12,
+        Wake = 13,
+        PlayPause = 14,
+        ChannelUp = 15,
+        ChannelDown = 16,
+        Guide = 17,
+        PageUp = 18,
+        PageDown = 19
+    }
+}
+
+namespace Zenvatix.SimplSharp
+{
+    public interface IStorageManager
+    {
+        T Get<T>(string key);
+        void Set<T>(string key, T value);
+        void Set(AStorableObject value);
+        void Clear(string key);
+    }
+}

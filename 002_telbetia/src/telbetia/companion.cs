@@ -56,7 +56,7 @@ namespace telbetia
     //************************************************************************************************************
     // Wraps a raw byte array value
 
-    internal class ByteBuffer : ValueBase
+    internal class ByteBuffer : OpackNode
     {
         // Contained value
         private byte[] data;
@@ -106,7 +106,7 @@ namespace telbetia
         /// </summary>
         /// <param name="other"></param>
         /// <returns></returns>
-        public override bool Equals(ValueBase other)
+        public override bool Equals(OpackNode other)
         {
             ByteBuffer buffer = (object)other as ByteBuffer;
 

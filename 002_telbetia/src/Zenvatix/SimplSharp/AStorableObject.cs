@@ -1,7 +1,6 @@
 using Crestron.SimplSharp;                          	// For Basic SIMPL# Classes
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using SimplSharpHelperInterface;
 
 namespace Zenvatix.SimplSharp
 {

@@ -142,8 +142,8 @@ namespace Zenvatix.Protocol.CompanionLink
             sb.AppendLine($"  imageDataIsPlaceholder: {ValueFormatter.FormatNullableBool(ImageDataIsPlaceholder)}");
             sb.AppendLine($"  imageData: {ValueFormatter.FormatBytes(ImageData)}");
             sb.AppendLine($"  rawTimedMetadata: {ValueFormatter.FormatBytes(RawTimedMetadata)}");
-            sb.AppendLine($"  playbackRate: {ValueFormatter.FormatNullableBool(PlaybackRate)}");
-            sb.AppendLine($"  playbackState: {ValueFormatter.FormatNullableBool(PlaybackState)}");
+            sb.AppendLine($"  playbackRate: {ValueFormatter.FormatNullableDouble(PlaybackRate)}");
+            sb.AppendLine($"  playbackState: {ValueFormatter.FormatNullableInt(PlaybackState)}");
             sb.AppendLine($"  status: {Status}");
             sb.AppendLine($"  playerIdentifier: {ValueFormatter.FormatString(PlayerIdentifier)}");
             sb.AppendLine($"  metadata: {ValueFormatter.Indent(Metadata.ToString())}");

@@ -197,7 +197,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
             if (_processorType == ProcessorType.Custom)
             {
-                _imageServerKey = ImageServer.Register(atvName, ImageServerBasePort, onprovidepngfordevice);
+                _imageServerKey = ImageServer.RegisterImage(atvName, ImageServerBasePort, onprovidepngfordevice);
             }
 
             LicenceWatcher.StartWatching(licPath);
@@ -226,7 +226,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             CleanupLicenceManifest();
             if (_imageServerKey != null)
             {
-                ImageServer.Unregister(_imageServerKey);
+                ImageServer.UnregisterImage(_imageServerKey);
                 _imageServerKey = null;
             }
             // Without a name, Identify never ran, so there are no listeners to remove.
@@ -389,7 +389,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                 {
                     return string.Empty;
                 }
-                return ImageServer.GetImageUrl(_imageServerKey);
+                return ImageServer.BuildImageUrl(_imageServerKey);
             }
         }
 
@@ -856,14 +856,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         private void OnSubscriptionStateArgs(object sender, StateChangedEventArgs e)
         {
-            // When the flag is false, the current link is dropped; the reconnect loop will not
-            // bring it back while CanOperate is false. Either way, any local trial timer is
-            // stopped.
-            if (e.GetFirstFlag())
-            {
-                InTrialMode = false;
-            }
-            else
+            // Trial mode follows the service's trial. When the flag is false, the current link is
+            // dropped; the reconnect loop will not bring it back while CanOperate is false. Either
+            // way, any local trial timer is stopped.
+            InTrialMode = e.GetSecondFlag();
+            if (!e.GetFirstFlag())
             {
                 OnModuleCfgChange();
             }
@@ -920,7 +917,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                     builder.SetEnabled(true);
                     _licenceService = new LicenceService(builder);
                     // The handler is added to any handler already set, rather than replacing it.
-                    _licenceService.SetStateChangedHandler(_licenceService.GetStateChangedHandler() + new EventHandler<StateChangedEventArgs>(OnSubscriptionStateArgs));
+                    _licenceService.SetChangeHandler(_licenceService.GetChangeHandler() + new EventHandler<StateChangedEventArgs>(OnSubscriptionStateArgs));
                     InTrialMode = _licenceService.IsInTrial();
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using Crestron.SimplSharp;                          				// For Basic SIMPL# Classes
+using CrestronIO = Crestron.SimplSharp.CrestronIO;
 
 namespace Zenvatix.SimplSharp.CompanionLink
 {
@@ -184,7 +185,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 		/// </summary>
 		void SendKey(HidCommand hidCommand, ushort press)
 		{
-			client.Navigate(hidCommand, press == 1 ? HidAction.KeyDown : HidAction.KeyUp);
+			client.Navigate(hidCommand, press == 1 ? HidAction.Press : HidAction.Release);
 		}
 
 		public void RefreshAppList()

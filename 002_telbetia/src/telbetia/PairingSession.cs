@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+using Crestron.SimplSharp.CrestronSockets;
+using Zenvatix.Licensing;
+
+namespace telbetia
+{
+    /// <summary>
+    /// Client side of pair-verify: M1 (our ephemeral key), M2 from the box (its key and its signed
+    /// identifier), M3 (our signed identifier), M4 (done). The manifest gives our identifier and
+    /// Ed25519 seed, and the identifier the named box must present.
+    /// </summary>
+    internal sealed class PairingSession
+    {
+        internal enum PairingState
+        {
+            M1,
+            M3,
+            Success,
+            BadIdentifier,
+            Failed
+        }
+
+        const int TlvIdentifier = 0x01;
+        const int TlvPublicKey = 0x03;
+        const int TlvEncryptedData = 0x05;
+        const int TlvState = 0x06;
+        const int TlvError = 0x07;
+        const int TlvSignature = 0x0A;
+
+        readonly PairingSession2 _keys = new PairingSession2();
+        readonly RemoteCredentials _device;
+        byte[] _verifyData;
+
+        public PairingState State { get; private set; }
+
+        public PairingSession(string boxName, LicenceManifest manifest)
+        {
+            _device = manifest.FindDevice(boxName);
+            ((CryptoSession)_keys).SetSessionId(new Guid(manifest.Client.GUID));
+            _keys.SetKey(HexEncoder.HexStringToByteArray(manifest.Client.PrivateKey));
+            _keys.SetSessionId(new Guid(_device.GUID));
+            _keys.SetPeerPublicKey(HexEncoder.HexStringToByteArray(_device.PublicKey));
+            _keys.GenerateKeyPair();
+            State = PairingState.M1;
+        }
+
+        /// <summary>
+        /// The whole frame to send in the current state: M1 as PV_Start, M3 as PV_Next.
+        /// </summary>
+        public byte[] GetResponse()
+        {
+            var message = new Dictionary<string, object>();
+            if (State == PairingState.M1)
+            {
+                message.Add("_pd", DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvState, new byte[] { 1 }), Chunk(TlvPublicKey, _keys.GetHashKey()) }));
+                message.Add("_auTy", 4);
+                return CompanionFramer.WrapFrame(CompanionFramer.FrameType.PV_Start, OpackSerializer.Encode(message));
+            }
+
+            message.Add("_pd", _verifyData);
+            return CompanionFramer.WrapFrame(CompanionFramer.FrameType.PV_Next, OpackSerializer.Encode(message));
+        }
+
+        public void ProcessMessage(byte[] payload)
+        {
+            var message = (Dictionary<string, object>)OpackSerializer.Decode(payload);
+            var records = DnsChunker.DecodeRecords((byte[])message["_pd"]);
+
+            if (DnsChunker.GetRecordBytes(records, TlvError) != null)
+            {
+                State = PairingState.Failed;
+                return;
+            }
+
+            switch (DnsChunker.GetRecordByte(records, TlvState, 0))
+            {
+                case 2:
+                    ProcessM2(records);
+                    break;
+                case 4:
+                    State = State == PairingState.M3 ? PairingState.Success : PairingState.Failed;
+                    break;
+                default:
+                    State = PairingState.Failed;
+                    break;
+            }
+        }
+
+        void ProcessM2(List<DnsChunk> records)
+        {
+            _keys.SetSharedSecret(DnsChunker.GetRecordBytes(records, TlvPublicKey));
+            _keys.DeriveEncryptionKey();
+
+            List<DnsChunk> inner;
+            try
+            {
+                inner = DnsChunker.DecodeRecords(_keys.Decrypt(DnsChunker.GetRecordBytes(records, TlvEncryptedData), Encoding.UTF8.GetBytes("PV-Msg02")));
+            }
+            catch (CryptographicException)
+            {
+                State = PairingState.Failed;
+                return;
+            }
+
+            var identifier = Encoding.UTF8.GetString(DnsChunker.GetRecordBytes(inner, TlvIdentifier) ?? new byte[0]);
+            if (!string.Equals(identifier, _device.GUID, StringComparison.OrdinalIgnoreCase))
+            {
+                State = PairingState.BadIdentifier;
+                return;
+            }
+
+            if (!_keys.VerifySignature(DnsChunker.GetRecordBytes(inner, TlvSignature)))
+            {
+                State = PairingState.Failed;
+                return;
+            }
+
+            _keys.UpdateSessionKeys();
+            var clientId = Encoding.UTF8.GetBytes(((CryptoSession)_keys).GetSessionId().ToString());
+            var signed = DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvIdentifier, clientId), Chunk(TlvSignature, _keys.GetProofKey()) });
+            _verifyData = DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvState, new byte[] { 3 }), Chunk(TlvEncryptedData, _keys.Encrypt(signed, Encoding.UTF8.GetBytes("PV-Msg03"))) });
+            State = PairingState.M3;
+        }
+
+        /// <summary>
+        /// The X25519 shared secret that the session keys are derived from.
+        /// </summary>
+        public byte[] GetSessionKeys()
+        {
+            return _keys.GetCipherKey();
+        }
+
+        static DnsChunk Chunk(int type, byte[] value)
+        {
+            return new DnsChunk { Type = type, Size = value.Length, Value = value };
+        }
+    }
+
+    /// <summary>
+    /// Sends the session's frames on the verified TCP link.
+    /// </summary>
+    internal sealed class SocketTransport : IDataValidator
+    {
+        readonly TCPClient _client;
+
+        public SocketTransport(TCPClient client)
+        {
+            _client = client;
+        }
+
+        public void SendAsync(byte[] data)
+        {
+            _client.SendData(data, data.Length);
+        }
+
+        public bool IsConnected()
+        {
+            return _client.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
+        }
+    }
+}

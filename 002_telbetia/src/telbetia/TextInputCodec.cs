@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+
+namespace telbetia
+{
+    /// <summary>
+    /// Keyed archives of the text input protocol: the "_tiStart" reply gives the session UUID
+    /// (sessionUUID) and the current text (documentState, docSt, contextBeforeInput); a change is
+    /// an RTITextOperations archive for that session with keyboard output and the text to assert.
+    /// </summary>
+    internal static class TextInputCodec
+    {
+        static OpackNode Resolve(PlistDocument document, OpackNode value)
+        {
+            var uid = value as UidValue;
+            var objects = document["$objects"] as OpackContainer;
+            return uid == null || objects == null || uid.GetData() >= objects.Count() ? value : objects[uid.GetData()];
+        }
+
+        static OpackNode Top(PlistDocument document, string key)
+        {
+            var top = document["$top"] as OpackMap;
+            return top == null ? null : Resolve(document, top[key]);
+        }
+
+        public static byte[] GetSessionData(PlistDocument document)
+        {
+            var uuid = Top(document, "sessionUUID") as OpackMap;
+            var bytes = uuid == null ? null : uuid["NS.uuidbytes"] as ByteBuffer;
+            return bytes == null ? null : bytes.GetData();
+        }
+
+        public static string GetText(PlistDocument document)
+        {
+            var state = Top(document, "documentState") as OpackMap;
+            var docSt = state == null ? null : Resolve(document, state["docSt"]) as OpackMap;
+            var text = docSt == null ? null : Resolve(document, docSt["contextBeforeInput"]) as ValueNode<string>;
+            return text == null || text.GetValue() == "$null" ? string.Empty : text.GetValue();
+        }
+
+        public static PlistDocument CreateTextChange(byte[] session, string text)
+        {
+            var operations = new OpackMap();
+            operations["$class"] = new UidValue(5);
+            operations["targetSessionUUID"] = new UidValue(2);
+            operations["keyboardOutput"] = new UidValue(3);
+            operations["textToAssert"] = new UidValue(4);
+
+            var uuid = new OpackMap();
+            uuid["$class"] = new UidValue(6);
+            uuid["NS.uuidbytes"] = new ByteBuffer(session);
+
+            var output = new OpackMap();
+            output["$class"] = new UidValue(7);
+            output["insertionText"] = new UidValue(4);
+
+            var objects = new OpackContainer();
+            objects.Add(new ValueNode<string>("$null"));
+            objects.Add(operations);
+            objects.Add(uuid);
+            objects.Add(output);
+            objects.Add(new ValueNode<string>(text));
+            objects.Add(ClassOf("RTITextOperations"));
+            objects.Add(ClassOf("NSUUID"));
+            objects.Add(ClassOf("TIKeyboardOutput"));
+
+            var top = new OpackMap();
+            top["textOperations"] = new UidValue(1);
+
+            var document = new PlistDocument();
+            document["$version"] = new ValueNode<int>(100000);
+            document["$archiver"] = new ValueNode<string>("RTIKeyedArchiver");
+            document["$top"] = top;
+            document["$objects"] = objects;
+            return document;
+        }
+
+        static OpackMap ClassOf(string name)
+        {
+            var classes = new OpackContainer();
+            classes.Add(new ValueNode<string>(name));
+            classes.Add(new ValueNode<string>("NSObject"));
+            var map = new OpackMap();
+            map["$classname"] = new ValueNode<string>(name);
+            map["$classes"] = classes;
+            return map;
+        }
+    }
+}
