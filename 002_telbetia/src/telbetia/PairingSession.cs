@@ -10,7 +10,8 @@ namespace telbetia
     /// <summary>
     /// Client side of pair-verify: M1 (our ephemeral key), M2 from the box (its key and its signed
     /// identifier), M3 (our signed identifier), M4 (done). The manifest gives our identifier and
-    /// Ed25519 seed, and the identifier the named box must present.
+    /// Ed25519 seed, and the identifier the named box must present (a box missing from the manifest
+    /// presents none that matches).
     /// </summary>
     internal sealed class PairingSession
     {
@@ -41,8 +42,11 @@ namespace telbetia
             _device = manifest.FindDevice(boxName);
             ((CryptoSession)_keys).SetSessionId(new Guid(manifest.Client.GUID));
             _keys.SetKey(HexEncoder.HexStringToByteArray(manifest.Client.PrivateKey));
-            _keys.SetSessionId(new Guid(_device.GUID));
-            _keys.SetPeerPublicKey(HexEncoder.HexStringToByteArray(_device.PublicKey));
+            if (_device != null)
+            {
+                _keys.SetSessionId(new Guid(_device.GUID));
+                _keys.SetPeerPublicKey(HexEncoder.HexStringToByteArray(_device.PublicKey));
+            }
             _keys.GenerateKeyPair();
             State = PairingState.M1;
         }
@@ -106,7 +110,7 @@ namespace telbetia
             }
 
             var identifier = Encoding.UTF8.GetString(DnsChunker.GetRecordBytes(inner, TlvIdentifier) ?? new byte[0]);
-            if (!string.Equals(identifier, _device.GUID, StringComparison.OrdinalIgnoreCase))
+            if (_device == null || !string.Equals(identifier, _device.GUID, StringComparison.OrdinalIgnoreCase))
             {
                 State = PairingState.BadIdentifier;
                 return;
