@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -138,14 +139,14 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_TheArtworkUrlServesTheBoxImage()
+        public async Task J9_TheArtworkUrlServesTheBoxImage()
         {
             var url = _f.LivingRoom["NOWPLAYINGIMAGEURL$"];
             Assert.Matches(@"^http://[\d.]+:18091/living-room/NowPlaying\.jpg$", url);
             using (var http = new HttpClient())
             {
-                Assert.Equal(_f.LivingRoomBox.Image, http.GetByteArrayAsync(url).Result);
-                Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(url.Replace("living-room", "kitchen")).Result.StatusCode);
+                Assert.Equal(_f.LivingRoomBox.Image, await http.GetByteArrayAsync(url));
+                Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(url.Replace("living-room", "kitchen"))).StatusCode);
             }
         }
 
