@@ -64,9 +64,10 @@ namespace Crestron.SimplSharp.CrestronDataStore
             }
         }
 
+        // The store file is read on first use, so there is nothing more to prepare here.
         public static CrestronDataStore.CDS_ERROR InitCrestronDataStore()
         {
-            lock (Sync) { return Values != null ? CrestronDataStore.CDS_ERROR.CDS_SUCCESS : CrestronDataStore.CDS_ERROR.CDS_RECORD_NOT_FOUND; }
+            return CrestronDataStore.CDS_ERROR.CDS_SUCCESS;
         }
 
         static CrestronDataStore.CDS_ERROR Set(string key, object value)
