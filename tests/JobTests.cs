@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using AppleTvStandIn;
+using telbetia;
 using Xunit;
 
 namespace Tests
@@ -167,6 +169,13 @@ namespace Tests
         public void J11_DebugLinesFollowEnableDebug()
         {
             _f.LivingRoom.Set("ENABLEDEBUG", "1");
+            // The name of a box that holds braces reaches the debug log as it is.
+            using (var den = new AppleTvBox("Den {1}", Path.Combine(AppContext.BaseDirectory, "data", "box-key.json"), _f.LicenceFile))
+            {
+                den.Start();
+                MdnsListener.SendQuery();
+                ModuleFixture.Until(() => Count(_f.Console, "[DEBUG] MdnsListener: 'Den {1}' is reporting") > 0, 10, "the debug line of a name with braces");
+            }
             var requests = Count(_f.LivingRoomBox.Log, "app list requested");
             _f.LivingRoom.Press("REFRESHAPPLIST");
             ModuleFixture.Until(() => Count(_f.Console, "[DEBUG] App: 'Music'") > 0, 10, "debug lines");

@@ -80,6 +80,10 @@ namespace Tests
             var inner = new OpackMap();
             inner["data"] = new ByteBuffer(new byte[] { 1, 2, 3 });
             inner["count"] = new ValueNode<int>(70000);
+            inner["flag"] = new ValueNode<bool>(true);
+            inner["rate"] = new ValueNode<double>(1.5);
+            inner["when"] = new ValueNode<DateTime>(new DateTime(2026, 12, 13, 10, 30, 0, DateTimeKind.Utc));
+            inner["none"] = new NullValue();
             var list = new OpackContainer();
             list.Add(new UidValue(7));
             list.Add(new ValueNode<string>("caf\u00e9"));
@@ -91,6 +95,11 @@ namespace Tests
             Assert.True(parsed.GetRoot().Equals(document.GetRoot()));
             Assert.Equal(7, ((UidValue)((OpackContainer)parsed["list"])[0]).GetData());
             Assert.Throws<FormatException>(() => PropertyListCodec.Parse(new byte[40]));
+
+            // The root {"a": 1} with its value pointed back at the root is refused, not read forever.
+            var looped = PropertyListCodec.Serialize(new PlistDocument { ["a"] = new ValueNode<int>(1) });
+            looped[10] = 0;
+            Assert.Throws<FormatException>(() => PropertyListCodec.Parse(looped));
         }
 
         [Fact]
@@ -103,6 +112,12 @@ namespace Tests
             Assert.Equal(19, ((Dictionary<string, object>)decoded["_c"])["k19"]);
             Assert.Equal(70000, decoded["big"]);
             Assert.Throws<OpackException>(() => OpackSerializer.Decode(new byte[] { 0x00 }));
+
+            // {"_i": "name", "_c": {pointer 1: "abc"}, "_x": pointer 3}: a key may point back at a string, and
+            // only referenceable items take a place in the table ("_i", "name", "_c", "abc").
+            var pointed = (Dictionary<string, object>)OpackSerializer.Decode(Convert.FromHexString("E3425F69446E616D65425F63E1A143616263425F78A3"));
+            Assert.Equal("abc", ((Dictionary<string, object>)pointed["_c"])["name"]);
+            Assert.Equal("abc", pointed["_x"]);
         }
 
         [Fact]

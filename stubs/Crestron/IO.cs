@@ -124,7 +124,7 @@ namespace Crestron.SimplSharp.CrestronDataStore
         public static CrestronDataStore.CDS_ERROR SetGlobalDoubleValue(string tag, double value) { return Set("global:" + tag, value.ToString("R", CultureInfo.InvariantCulture)); }
         public static CrestronDataStore.CDS_ERROR SetGlobalIntValue(string tag, int value) { return Set("global:" + tag, value); }
         public static CrestronDataStore.CDS_ERROR SetGlobalLongValue(string tag, long value) { return Set("global:" + tag, value); }
-        public static CrestronDataStore.CDS_ERROR SetGlobalLongValue(string tag, ulong value) { return Set("global:" + tag, value); }
+        public static CrestronDataStore.CDS_ERROR SetGlobalULongValue(string tag, ulong value) { return Set("global:" + tag, value); }
         public static CrestronDataStore.CDS_ERROR SetGlobalStringValue(string tag, string value) { return Set("global:" + tag, value); }
         public static CrestronDataStore.CDS_ERROR SetGlobalUintValue(string tag, uint value) { return Set("global:" + tag, value); }
 

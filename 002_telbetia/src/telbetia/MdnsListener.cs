@@ -208,7 +208,7 @@ namespace telbetia
                             }
                             catch (Exception ex)
                             {
-                                ServerDebug("MdnsUpdateHandler: Something went wrong in the subscriber! " + ex.Message, new object[] { });
+                                ServerDebug("MdnsUpdateHandler: Something went wrong in the subscriber! {0}", new object[] { ex.Message });
                             }
                         }
                         else if (!_firstLocation)

@@ -418,19 +418,23 @@ namespace telbetia
                     if (itemType == OpackType.Terminator)
                         return dictionary;
 
+                    if (IsPointer(itemType) && (int)key >= 0 && (int)key < references.Count)
+                        key = references[(int)key];
+
                     string keyText = key as string;
 
-                    if (String.IsNullOrEmpty(keyText))
+                    if (keyText == null)
                     {
                         keyText = key != null ? key.ToString() : null;
                     }
 
-                    if (String.IsNullOrEmpty(keyText))
+                    if (keyText == null)
                     {
                         throw new OpackException(0, string.Format("Expected a string for dictionary key, but it wasn't: {0}", itemType));
                     }
 
-                    references.Add(key);
+                    if (IsReferenceable(itemType))
+                        references.Add(key);
                     value = DecodeValue(data, ref position, out itemType, references);
 
                     if (IsReferenceable(itemType))
@@ -710,7 +714,7 @@ namespace telbetia
             {
                 return 3;
             }
-            else if (value < 0x100000000)
+            else if (value < 0x80000000)
             {
                 return 5;
             }
@@ -735,7 +739,7 @@ namespace telbetia
                 buffer[position++] = (byte)(value & 0xff);
                 buffer[position++] = (byte)(value >> 8 & 0xff);
             }
-            else if (value < 0x100000000)
+            else if (value < 0x80000000)
             {
                 buffer[position++] = (byte)OpackType.Int32Bit;
                 buffer[position++] = (byte)(value & 0xff);

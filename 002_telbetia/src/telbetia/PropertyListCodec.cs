@@ -39,7 +39,7 @@ namespace telbetia
                 }
             }
             var trailer = new Trailer(source, source.Length - 32);
-            var dict = ReadObject(source, trailer, trailer.topObject) as OpackMap;
+            var dict = ReadObject(source, trailer, trailer.topObject, new HashSet<long>()) as OpackMap;
             if (dict == null)
             {
                 throw new FormatException("The plist data doesn't start with a root dictionary");
@@ -111,14 +111,20 @@ namespace telbetia
         /// <param name="source">The byte source</param>
         /// <param name="trailer">The trailer describing the data</param>
         /// <param name="objIndex">Index of the object to read.</param>
+        /// <param name="parents">The indexes of the dictionaries and arrays being read around this object.</param>
         /// <returns>The BPLIST object read.</returns>
         /// <exception cref="T:System.NotImplementedException">Thrown when a given bplist object is parsed that is not handled.</exception>
-        private static OpackNode ReadObject(byte[] source, Trailer trailer, long objIndex)
+        private static OpackNode ReadObject(byte[] source, Trailer trailer, long objIndex, HashSet<long> parents)
         {
             // Sanity check
             if (objIndex < 0 || objIndex >= trailer.objectCount)
             {
                 throw new ArgumentOutOfRangeException("objIndex", "Object index is out of bounds");
+            }
+            // An object that holds itself, directly or through its children, would be read forever
+            if (!parents.Add(objIndex))
+            {
+                throw new FormatException("Object " + objIndex + " contains itself");
             }
 
             var offset = trailer.offsetTableOffset + (objIndex * trailer.offsetIntSize);
@@ -155,13 +161,13 @@ namespace telbetia
                     for (var i = 0; i < entries; i++)
                     {
                         var key = BytesToLong(source, dPos + (i * trailer.objectRefSize), trailer.objectRefSize);
-                        var name = ReadObject(source, trailer, key) as ValueNode<string>;
+                        var name = ReadObject(source, trailer, key, parents) as ValueNode<string>;
                         if (name == null)
                         {
                             throw new FormatException("Dictionary key is not a string");
                         }
                         var val = BytesToLong(source, dPos + ((i + entries) * trailer.objectRefSize), trailer.objectRefSize);
-                        var value = ReadObject(source, trailer, val);
+                        var value = ReadObject(source, trailer, val, parents);
                         ((OpackMap)ret)[name.GetValue()] = value;
                     }
                     break;
@@ -230,7 +236,7 @@ namespace telbetia
                     for (var i = 0; i < aCount; i++)
                     {
                         var valIndex = BytesToLong(source, aPos + (trailer.objectRefSize * i), trailer.objectRefSize);
-                        var ta = ReadObject(source, trailer, valIndex);
+                        var ta = ReadObject(source, trailer, valIndex, parents);
                         ((OpackContainer)ret).Add(ta);
                     }
                     break;
@@ -256,6 +262,7 @@ namespace telbetia
                     throw new NotImplementedException("BPlist Marker not supported: " + ((Marker)((source[pos] & 0xF0) >> 4)));
             }
 
+            parents.Remove(objIndex);
             return ret;
         }
 
@@ -469,6 +476,24 @@ namespace telbetia
                 var bytes = ((ByteBuffer)value).GetData();
                 WriteMarker(memoryStream, objectTable, Marker.Data,bytes.Length, objRefSize);
                 memoryStream.Write(bytes, 0, bytes.Length);
+            }
+            else if (value is ValueNode<bool>)
+            {
+                memoryStream.WriteByte((byte)(((ValueNode<bool>)value).GetValue() ? 0x9 : 0x8));
+            }
+            else if (value is ValueNode<double>)
+            {
+                memoryStream.WriteByte((byte)(((int)Marker.Real << 4) + 3));
+                WriteBigEndian(memoryStream, BitConverter.DoubleToInt64Bits(((ValueNode<double>)value).GetValue()), 8);
+            }
+            else if (value is ValueNode<DateTime>)
+            {
+                memoryStream.WriteByte((byte)(((int)Marker.Date << 4) + 3));
+                WriteBigEndian(memoryStream, BitConverter.DoubleToInt64Bits((((ValueNode<DateTime>)value).GetValue() - Epoch).TotalSeconds), 8);
+            }
+            else if (value is NullValue)
+            {
+                memoryStream.WriteByte((byte)Marker.NullBoolFill);
             }
             else
             {

@@ -252,7 +252,7 @@ namespace Zenvatix.SimplSharp
         protected override void SetUlong(string key, ulong value)
         {
             CrestronDataStore.CDS_ERROR setResult;
-            setResult = CrestronDataStoreStatic.SetGlobalLongValue(key, value);
+            setResult = CrestronDataStoreStatic.SetGlobalULongValue(key, value);
 
             if (setResult != CrestronDataStore.CDS_ERROR.CDS_SUCCESS)
                 throw new Exception("Failed to set ulong value in global storage: " + setResult);

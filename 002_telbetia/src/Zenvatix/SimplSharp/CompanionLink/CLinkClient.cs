@@ -1106,7 +1106,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         private void OnServiceTrackerOnLog(object sender, MdnsListener.MdnsLogEventArgs e)
         {
-            DebugLog(e.GetMessage());
+            DebugLog("{0}", e.GetMessage());
         }
 
         private void DebugLog(string fmt_mesg, params object[] args)
