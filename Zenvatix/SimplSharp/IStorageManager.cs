@@ -1,0 +1,10 @@
+namespace Zenvatix.SimplSharp
+{
+    public interface IStorageManager
+    {
+        T Get<T>(string key);
+        void Set<T>(string key, T value);
+        void Set(AStorableObject value);
+        void Clear(string key);
+    }
+}
