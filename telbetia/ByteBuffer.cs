@@ -5,7 +5,7 @@ namespace telbetia
     //************************************************************************************************************
     // Wraps a raw byte array value
 
-    internal class ByteBuffer : OpackNode
+    internal class ByteBuffer : PlistNode
     {
         // Contained value
         private byte[] data;
@@ -55,7 +55,7 @@ namespace telbetia
         /// </summary>
         /// <param name="other"></param>
         /// <returns></returns>
-        public override bool Equals(OpackNode other)
+        public override bool Equals(PlistNode other)
         {
             ByteBuffer buffer = (object)other as ByteBuffer;
 

@@ -4,15 +4,15 @@ using Crestron.SimplSharp;                          	// For Basic SIMPL# Classes
 
 namespace telbetia
 {
-    internal sealed class ListEnumerator : IEnumerator<OpackNode>
+    internal sealed class ListEnumerator : IEnumerator<PlistNode>
     {
-        private List<OpackNode> items;
+        private List<PlistNode> items;
         private int position = -1;
-        public ListEnumerator(List<OpackNode> items)
+        public ListEnumerator(List<PlistNode> items)
         {
             this.items = items;
         }
-        public OpackNode Current
+        public PlistNode Current
         {
             get { return items[position]; }
         }

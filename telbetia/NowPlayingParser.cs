@@ -9,8 +9,8 @@ namespace telbetia
     {
         public static NowPlayingInfo ParseNowPlaying(PlistDocument document)
         {
-            var root = document["$top"] as OpackMap;
-            var objects = document["$objects"] as OpackContainer;
+            var root = document["$top"] as PlistDictionary;
+            var objects = document["$objects"] as PlistArray;
 
             // This parser only works for list positions - basically
             // the root object on down must be Dictionaries and
@@ -20,7 +20,7 @@ namespace telbetia
                 throw new Exception("Not a now-playing plist");
 
             var info = new NowPlayingInfo();
-            var invoke = ResolveReference(root["root"], objects) as OpackMap;
+            var invoke = ResolveReference(root["root"], objects) as PlistDictionary;
 
             if (invoke == null)
                 return info;
@@ -36,7 +36,7 @@ namespace telbetia
             info.PlaybackState = ResolveInt(invoke, "playbackState", objects);
             info.PlayerIdentifier = ResolveString(invoke, "playerIdentifier", objects);
 
-            var metaInfo = ResolveReference(invoke["metadata"], objects) as OpackMap;
+            var metaInfo = ResolveReference(invoke["metadata"], objects) as PlistDictionary;
 
             if (metaInfo != null)
             {
@@ -71,7 +71,7 @@ namespace telbetia
             return info;
         }
 
-        private static OpackNode ResolveReference(OpackNode info, OpackContainer objects)
+        private static PlistNode ResolveReference(PlistNode info, PlistArray objects)
         {
             UidValue uid = info as UidValue;
 
@@ -86,13 +86,13 @@ namespace telbetia
             return objects[offset];
         }
 
-        private static bool IsNullReference(OpackNode value)
+        private static bool IsNullReference(PlistNode value)
         {
             var text = value as ValueNode<string>;
             return text != null && text.GetValue() == "$null";
         }
 
-        private static string ResolveString(OpackMap info, string key, OpackContainer objects)
+        private static string ResolveString(PlistDictionary info, string key, PlistArray objects)
         {
             var result = ResolveReference(info[key], objects);
 
@@ -107,7 +107,7 @@ namespace telbetia
             return text.GetValue();
         }
 
-        private static bool? ResolveBool(OpackMap info, string key, OpackContainer objects)
+        private static bool? ResolveBool(PlistDictionary info, string key, PlistArray objects)
         {
             var result = ResolveReference(info[key], objects);
 
@@ -122,7 +122,7 @@ namespace telbetia
             return flag.GetValue();
         }
 
-        private static int? ResolveInt(OpackMap info, string key, OpackContainer objects)
+        private static int? ResolveInt(PlistDictionary info, string key, PlistArray objects)
         {
             var result = ResolveReference(info[key], objects);
 
@@ -138,7 +138,7 @@ namespace telbetia
             return (int)dParsed.GetValue();
         }
 
-        private static double? ResolveDouble(OpackMap info, string key, OpackContainer objects)
+        private static double? ResolveDouble(PlistDictionary info, string key, PlistArray objects)
         {
             var result = ResolveReference(info[key], objects);
 
@@ -154,7 +154,7 @@ namespace telbetia
             return (double)parsed.GetValue();
         }
 
-        private static byte[] ResolveData(OpackMap info, string key, OpackContainer objects)
+        private static byte[] ResolveData(PlistDictionary info, string key, PlistArray objects)
         {
             var result = ResolveReference(info[key], objects);
 

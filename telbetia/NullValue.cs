@@ -3,7 +3,7 @@ using Crestron.SimplSharp.CrestronSockets;
 
 namespace telbetia
 {
-    internal sealed class NullValue : OpackNode
+    internal sealed class NullValue : PlistNode
     {
         public NullValue() { }
 
@@ -12,7 +12,7 @@ namespace telbetia
             return "Null";
         }
 
-        public override bool Equals(OpackNode other)
+        public override bool Equals(PlistNode other)
         {
             var nul = other as NullValue;
 

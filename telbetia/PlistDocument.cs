@@ -2,36 +2,36 @@ namespace telbetia
 {
     internal sealed class PlistDocument
     {
-        OpackMap _jsonObject;
+        PlistDictionary _root;
 
         public PlistDocument()
         {
-            _jsonObject = new OpackMap();
+            _root = new PlistDictionary();
         }
 
-        public PlistDocument(OpackMap obj)
+        public PlistDocument(PlistDictionary obj)
         {
-            _jsonObject = obj;
+            _root = obj;
         }
 
-        public OpackMap GetRoot() { return _jsonObject; }
+        public PlistDictionary GetRoot() { return _root; }
 
-        public OpackNode this[string key]
+        public PlistNode this[string key]
         {
             get
             {
-                return _jsonObject[key];
+                return _root[key];
             }
 
             set
             {
-                _jsonObject[key] = value;
+                _root[key] = value;
             }
         }
 
         public override string ToString()
         {
-            return _jsonObject.FormatTree(0);
+            return _root.FormatTree(0);
         }
     }
 }

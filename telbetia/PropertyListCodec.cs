@@ -39,7 +39,7 @@ namespace telbetia
                 }
             }
             var trailer = new Trailer(source, source.Length - 32);
-            var dict = ReadObject(source, trailer, trailer.topObject, new HashSet<long>()) as OpackMap;
+            var dict = ReadObject(source, trailer, trailer.topObject, new HashSet<long>()) as PlistDictionary;
             if (dict == null)
             {
                 throw new FormatException("The plist data doesn't start with a root dictionary");
@@ -114,7 +114,7 @@ namespace telbetia
         /// <param name="parents">The indexes of the dictionaries and arrays being read around this object.</param>
         /// <returns>The BPLIST object read.</returns>
         /// <exception cref="T:System.NotImplementedException">Thrown when a given bplist object is parsed that is not handled.</exception>
-        private static OpackNode ReadObject(byte[] source, Trailer trailer, long objIndex, HashSet<long> parents)
+        private static PlistNode ReadObject(byte[] source, Trailer trailer, long objIndex, HashSet<long> parents)
         {
             // Sanity check
             if (objIndex < 0 || objIndex >= trailer.objectCount)
@@ -132,7 +132,7 @@ namespace telbetia
             // Go to offset
             var pos = BytesToLong(source, offset, length);
 
-            OpackNode ret = null;
+            PlistNode ret = null;
 
             switch (source[pos] >> 4)
             {
@@ -150,7 +150,7 @@ namespace telbetia
                     break;
                 // Dictionary
                 case (byte)Marker.Dict:
-                    ret = new OpackMap();
+                    ret = new PlistDictionary();
                     var entries = source[pos] & 0xF;
                     var dPos = pos + 1;
                     if (entries == 0xF)
@@ -168,7 +168,7 @@ namespace telbetia
                         }
                         var val = BytesToLong(source, dPos + ((i + entries) * trailer.objectRefSize), trailer.objectRefSize);
                         var value = ReadObject(source, trailer, val, parents);
-                        ((OpackMap)ret)[name.GetValue()] = value;
+                        ((PlistDictionary)ret)[name.GetValue()] = value;
                     }
                     break;
                 // ASCII String
@@ -232,12 +232,12 @@ namespace telbetia
                     {
                         aCount = ReadCount(source, ref aPos);
                     }
-                    ret = new OpackContainer();
+                    ret = new PlistArray();
                     for (var i = 0; i < aCount; i++)
                     {
                         var valIndex = BytesToLong(source, aPos + (trailer.objectRefSize * i), trailer.objectRefSize);
                         var ta = ReadObject(source, trailer, valIndex, parents);
-                        ((OpackContainer)ret).Add(ta);
+                        ((PlistArray)ret).Add(ta);
                     }
                     break;
                 // Data
@@ -345,7 +345,7 @@ namespace telbetia
         /// <summary>
         /// Adds the given object to the object list
         /// </summary>
-        private static void CollectObjects(List<ObjectEntry> table, OpackNode value)
+        private static void CollectObjects(List<ObjectEntry> table, PlistNode value)
         {
             if (IndexOf(table, value) != -1)
             {
@@ -353,10 +353,10 @@ namespace telbetia
             }
             table.Add(new ObjectEntry(value));
 
-            var d = value as OpackMap;
+            var d = value as PlistDictionary;
             if (d != null)
             {
-                var keys = d.ij();
+                var keys = d.Keys();
                 foreach (var key in keys)
                 {
                     CollectObjects(table, new ValueNode<string>(key));
@@ -368,7 +368,7 @@ namespace telbetia
             }
             else
             {
-                var arr = value as OpackContainer;
+                var arr = value as PlistArray;
                 if (arr != null)
                 {
                     foreach (var val in arr)
@@ -379,7 +379,7 @@ namespace telbetia
             }
         }
 
-        private static int IndexOf(List<ObjectEntry> table, OpackNode value)
+        private static int IndexOf(List<ObjectEntry> table, PlistNode value)
         {
             var i = 0;
             foreach (var entry in table)
@@ -416,13 +416,13 @@ namespace telbetia
         /// <param name="value">The value to write.</param>
         /// <param name="objRefSize">Number of bytes used to write each object.</param>
         /// <exception cref="T:System.NotImplementedException">Thrown when a given object is not supported.</exception>
-        private static void WriteObject(MemoryStream memoryStream, List<ObjectEntry> objectTable, OpackNode value, int objRefSize)
+        private static void WriteObject(MemoryStream memoryStream, List<ObjectEntry> objectTable, PlistNode value, int objRefSize)
         {
-            if (value is OpackMap)
+            if (value is PlistDictionary)
             {
-                var d = (OpackMap)value;
-                WriteMarker(memoryStream, objectTable, Marker.Dict, d.f(), objRefSize);
-                var keys = d.ij();
+                var d = (PlistDictionary)value;
+                WriteMarker(memoryStream, objectTable, Marker.Dict, d.Count(), objRefSize);
+                var keys = d.Keys();
                 foreach (var key in keys)
                 {
                     WriteBigEndian(memoryStream, IndexOf(objectTable, new ValueNode<string>(key)), objRefSize);
@@ -432,9 +432,9 @@ namespace telbetia
                     WriteBigEndian(memoryStream, IndexOf(objectTable, d[key]), objRefSize);
                 }
             }
-            else if (value is OpackContainer)
+            else if (value is PlistArray)
             {
-                var arr = (OpackContainer)value;
+                var arr = (PlistArray)value;
                 WriteMarker(memoryStream, objectTable, Marker.Array, arr.Count(), objRefSize);
                 for (var i = 0; i < arr.Count(); i++)
                 {
@@ -596,10 +596,10 @@ namespace telbetia
         /// </summary>
         private sealed class ObjectEntry
         {
-            public OpackNode Value;
+            public PlistNode Value;
             public long Offset;
 
-            public ObjectEntry(OpackNode value)
+            public ObjectEntry(PlistNode value)
             {
                 this.Value = value;
             }

@@ -1,24 +1,24 @@
 namespace telbetia
 {
 	/// <summary>
-	/// Leaf holding a single value; equality requires the same T0 and uses T0.Equals, so a null
+	/// Leaf holding a single value; equality requires the same T and uses T.Equals, so a null
 	/// stored value throws on compare or print.
 	/// </summary>
-	sealed class ValueNode<T0> : OpackNode
+	sealed class ValueNode<T> : PlistNode
 	{
-		T0 payload;
+		T payload;
 
-		public ValueNode(T0 value)
+		public ValueNode(T value)
 		{
 			this.SetValue(value);
 		}
 
-		public T0 GetValue()
+		public T GetValue()
 		{
 			return payload;
 		}
 
-		public void SetValue(T0 value)
+		public void SetValue(T value)
 		{
 			payload = value;
 		}
@@ -28,9 +28,9 @@ namespace telbetia
 			return this.GetValue().ToString();
 		}
 
-		public override bool Equals(OpackNode other)
+		public override bool Equals(PlistNode other)
 		{
-			ValueNode<T0> o = (other as ValueNode<T0>);
+			ValueNode<T> o = (other as ValueNode<T>);
 
 			// Check for match
 			if (o == null || !o.GetValue().Equals(this.GetValue()))

@@ -77,14 +77,14 @@ namespace Tests
         [Fact]
         public void BinaryPlistRoundTripsUidsDataAndNestedMaps()
         {
-            var inner = new OpackMap();
+            var inner = new PlistDictionary();
             inner["data"] = new ByteBuffer(new byte[] { 1, 2, 3 });
             inner["count"] = new ValueNode<int>(70000);
             inner["flag"] = new ValueNode<bool>(true);
             inner["rate"] = new ValueNode<double>(1.5);
             inner["when"] = new ValueNode<DateTime>(new DateTime(2026, 12, 13, 10, 30, 0, DateTimeKind.Utc));
             inner["none"] = new NullValue();
-            var list = new OpackContainer();
+            var list = new PlistArray();
             list.Add(new UidValue(7));
             list.Add(new ValueNode<string>("caf\u00e9"));
             var document = new PlistDocument();
@@ -93,7 +93,7 @@ namespace Tests
 
             var parsed = PropertyListCodec.Parse(PropertyListCodec.Serialize(document));
             Assert.True(parsed.GetRoot().Equals(document.GetRoot()));
-            Assert.Equal(7, ((UidValue)((OpackContainer)parsed["list"])[0]).GetData());
+            Assert.Equal(7, ((UidValue)((PlistArray)parsed["list"])[0]).GetData());
             Assert.Throws<FormatException>(() => PropertyListCodec.Parse(new byte[40]));
 
             // The root {"a": 1} with its value pointed back at the root is refused, not read forever.
@@ -157,9 +157,9 @@ namespace Tests
         {
             var session = Guid.NewGuid().ToByteArray();
             var archive = PropertyListCodec.Parse(PropertyListCodec.Serialize(TextInputCodec.CreateTextChange(session, "hi")));
-            var objects = (OpackContainer)archive["$objects"];
-            var operations = (OpackMap)objects[((UidValue)((OpackMap)archive["$top"])["textOperations"]).GetData()];
-            var uuid = (OpackMap)objects[((UidValue)operations["targetSessionUUID"]).GetData()];
+            var objects = (PlistArray)archive["$objects"];
+            var operations = (PlistDictionary)objects[((UidValue)((PlistDictionary)archive["$top"])["textOperations"]).GetData()];
+            var uuid = (PlistDictionary)objects[((UidValue)operations["targetSessionUUID"]).GetData()];
             Assert.Equal(session, ((ByteBuffer)uuid["NS.uuidbytes"]).GetData());
             Assert.Equal("hi", ((ValueNode<string>)objects[((UidValue)operations["textToAssert"]).GetData()]).GetValue());
         }

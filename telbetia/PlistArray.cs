@@ -7,11 +7,11 @@ namespace telbetia
     /// Ordered list of child nodes; equality compares children pairwise in order, so two lists
     /// holding the same items in a different order are not equal.
     /// </summary>
-    sealed class OpackContainer : OpackNode, IEnumerable<OpackNode>
+    sealed class PlistArray : PlistNode, IEnumerable<PlistNode>
     {
-        protected List<OpackNode> items = new List<OpackNode>();
+        protected List<PlistNode> items = new List<PlistNode>();
 
-        public OpackContainer() 
+        public PlistArray() 
         {
         }
 
@@ -20,18 +20,18 @@ namespace telbetia
             return items.Count;
         }
 
-        public OpackNode this[int index]
+        public PlistNode this[int index]
         {
             get { return items[index]; }
             set { items[index] = value; }
         }
 
-        public void Add(OpackNode value)
+        public void Add(PlistNode value)
         {
             items.Add(value);
         }
 
-        public IEnumerator<OpackNode> GetEnumerator()
+        public IEnumerator<PlistNode> GetEnumerator()
         {
             return new ListEnumerator(items);
         }
@@ -57,9 +57,9 @@ namespace telbetia
             System.Text.StringBuilder output = new System.Text.StringBuilder();
             int num = 0;
 
-            foreach (OpackNode obj in this.items)
+            foreach (PlistNode obj in this.items)
             {
-                if ((obj is OpackContainer) || (obj is OpackMap))
+                if ((obj is PlistArray) || (obj is PlistDictionary))
                 {
                     output.AppendFormat("{0} [{1:X02}] {2}:\n",
                         new string(' ', indentation),
@@ -83,9 +83,9 @@ namespace telbetia
         /// Returns false for a null or non-list argument, and for any length mismatch before
         /// comparing items.
         /// </summary>
-        public override bool Equals(OpackNode other)
+        public override bool Equals(PlistNode other)
         {
-            OpackContainer ca = other as OpackContainer;
+            PlistArray ca = other as PlistArray;
 
             // Make sure we're a list
             if (ca == null)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 
@@ -7,9 +6,9 @@ namespace telbetia
     /// <summary>
     /// Base of the property-list object tree; leaves print through ToString.
     /// </summary>
-    internal abstract class OpackNode
+    internal abstract class PlistNode
     {
-        public abstract bool Equals(OpackNode other);
+        public abstract bool Equals(PlistNode other);
 
         public virtual string FormatTree(int indentation)
         {
@@ -20,16 +19,16 @@ namespace telbetia
     /// <summary>
     /// String-keyed dictionary that keeps its keys in insertion order; a missing key reads as null.
     /// </summary>
-    internal sealed class OpackMap : OpackNode
+    internal sealed class PlistDictionary : PlistNode
     {
-        readonly Dictionary<string, OpackNode> items = new Dictionary<string, OpackNode>();
+        readonly Dictionary<string, PlistNode> items = new Dictionary<string, PlistNode>();
         readonly List<string> keys = new List<string>();
 
-        public OpackNode this[string key]
+        public PlistNode this[string key]
         {
             get
             {
-                OpackNode value;
+                PlistNode value;
                 return items.TryGetValue(key, out value) ? value : null;
             }
             set
@@ -40,12 +39,12 @@ namespace telbetia
             }
         }
 
-        public List<string> ij()
+        public List<string> Keys()
         {
             return new List<string>(keys);
         }
 
-        public int f()
+        public int Count()
         {
             return keys.Count;
         }
@@ -56,7 +55,7 @@ namespace telbetia
             foreach (var key in keys)
             {
                 var value = items[key];
-                if (value is OpackMap || value is OpackContainer)
+                if (value is PlistDictionary || value is PlistArray)
                 {
                     output.AppendFormat("{0} {1}:\n", new string(' ', indentation), key);
                     output.Append(value.FormatTree(indentation + 2));
@@ -67,10 +66,10 @@ namespace telbetia
             return output.ToString();
         }
 
-        public override bool Equals(OpackNode other)
+        public override bool Equals(PlistNode other)
         {
-            var map = other as OpackMap;
-            if (map == null || map.f() != f())
+            var map = other as PlistDictionary;
+            if (map == null || map.Count() != Count())
                 return false;
             foreach (var key in keys)
             {
@@ -79,14 +78,6 @@ namespace telbetia
                     return false;
             }
             return true;
-        }
-    }
-
-    internal sealed class OpackException : Exception
-    {
-        public OpackException(byte type, string message)
-            : base(string.Format("{0} (type 0x{1:X2})", message, type))
-        {
         }
     }
 }
