@@ -59,7 +59,7 @@ namespace telbetia
             var message = new Dictionary<string, object>();
             if (State == PairingState.M1)
             {
-                message.Add("_pd", DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvState, new byte[] { 1 }), Chunk(TlvPublicKey, _keys.GetHashKey()) }));
+                message.Add("_pd", Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvState, new byte[] { 1 }), Chunk(TlvPublicKey, _keys.GetHashKey()) }));
                 message.Add("_auTy", 4);
                 return CompanionFramer.WrapFrame(CompanionFramer.FrameType.PV_Start, OpackSerializer.Encode(message));
             }
@@ -71,15 +71,15 @@ namespace telbetia
         public void ProcessMessage(byte[] payload)
         {
             var message = (Dictionary<string, object>)OpackSerializer.Decode(payload);
-            var records = DnsChunker.DecodeRecords((byte[])message["_pd"]);
+            var records = Tlv8.Decode((byte[])message["_pd"]);
 
-            if (DnsChunker.GetRecordBytes(records, TlvError) != null)
+            if (Tlv8.GetBytes(records, TlvError) != null)
             {
                 State = PairingState.Failed;
                 return;
             }
 
-            switch (DnsChunker.GetRecordByte(records, TlvState, 0))
+            switch (Tlv8.GetByte(records, TlvState, 0))
             {
                 case 2:
                     ProcessM2(records);
@@ -93,15 +93,15 @@ namespace telbetia
             }
         }
 
-        void ProcessM2(List<DnsChunk> records)
+        void ProcessM2(List<Tlv8Item> records)
         {
-            _keys.SetSharedSecret(DnsChunker.GetRecordBytes(records, TlvPublicKey));
+            _keys.SetSharedSecret(Tlv8.GetBytes(records, TlvPublicKey));
             _keys.DeriveEncryptionKey();
 
-            List<DnsChunk> inner;
+            List<Tlv8Item> inner;
             try
             {
-                inner = DnsChunker.DecodeRecords(_keys.Decrypt(DnsChunker.GetRecordBytes(records, TlvEncryptedData), Encoding.UTF8.GetBytes("PV-Msg02")));
+                inner = Tlv8.Decode(_keys.Decrypt(Tlv8.GetBytes(records, TlvEncryptedData), Encoding.UTF8.GetBytes("PV-Msg02")));
             }
             catch (CryptographicException)
             {
@@ -109,14 +109,14 @@ namespace telbetia
                 return;
             }
 
-            var identifier = Encoding.UTF8.GetString(DnsChunker.GetRecordBytes(inner, TlvIdentifier) ?? new byte[0]);
+            var identifier = Encoding.UTF8.GetString(Tlv8.GetBytes(inner, TlvIdentifier) ?? new byte[0]);
             if (_device == null || !string.Equals(identifier, _device.GUID, StringComparison.OrdinalIgnoreCase))
             {
                 State = PairingState.BadIdentifier;
                 return;
             }
 
-            if (!_keys.VerifySignature(DnsChunker.GetRecordBytes(inner, TlvSignature)))
+            if (!_keys.VerifySignature(Tlv8.GetBytes(inner, TlvSignature)))
             {
                 State = PairingState.Failed;
                 return;
@@ -124,8 +124,8 @@ namespace telbetia
 
             _keys.UpdateSessionKeys();
             var clientId = Encoding.UTF8.GetBytes(((CryptoSession)_keys).GetSessionId().ToString());
-            var signed = DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvIdentifier, clientId), Chunk(TlvSignature, _keys.GetProofKey()) });
-            _verifyData = DnsChunker.EncodeRecords(new List<DnsChunk> { Chunk(TlvState, new byte[] { 3 }), Chunk(TlvEncryptedData, _keys.Encrypt(signed, Encoding.UTF8.GetBytes("PV-Msg03"))) });
+            var signed = Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvIdentifier, clientId), Chunk(TlvSignature, _keys.GetProofKey()) });
+            _verifyData = Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvState, new byte[] { 3 }), Chunk(TlvEncryptedData, _keys.Encrypt(signed, Encoding.UTF8.GetBytes("PV-Msg03"))) });
             State = PairingState.M3;
         }
 
@@ -137,9 +137,9 @@ namespace telbetia
             return _keys.GetCipherKey();
         }
 
-        static DnsChunk Chunk(int type, byte[] value)
+        static Tlv8Item Chunk(int type, byte[] value)
         {
-            return new DnsChunk { Type = type, Size = value.Length, Value = value };
+            return new Tlv8Item { Type = type, Size = value.Length, Value = value };
         }
     }
 

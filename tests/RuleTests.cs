@@ -63,12 +63,12 @@ namespace Tests
         public void Tlv8SplitsAndJoinsValuesOver255Bytes()
         {
             var big = Enumerable.Range(0, 600).Select(i => (byte)i).ToArray();
-            var encoded = DnsChunker.EncodeRecords(new List<DnsChunk> { new DnsChunk { Type = 5, Value = big, Size = 600 }, new DnsChunk { Type = 6, Value = new byte[] { 3 }, Size = 1 } });
+            var encoded = Tlv8.Encode(new List<Tlv8Item> { new Tlv8Item { Type = 5, Value = big, Size = 600 }, new Tlv8Item { Type = 6, Value = new byte[] { 3 }, Size = 1 } });
             Assert.Equal(600 + 3 * 2 + 3, encoded.Length);
-            var decoded = DnsChunker.DecodeRecords(encoded);
-            Assert.Equal(big, DnsChunker.GetRecordBytes(decoded, 5));
-            Assert.Equal(3, DnsChunker.GetRecordByte(decoded, 6, 0));
-            Assert.Throws<ArgumentException>(() => DnsChunker.DecodeRecords(new byte[] { 5, 10, 1, 2 }));
+            var decoded = Tlv8.Decode(encoded);
+            Assert.Equal(big, Tlv8.GetBytes(decoded, 5));
+            Assert.Equal(3, Tlv8.GetByte(decoded, 6, 0));
+            Assert.Throws<ArgumentException>(() => Tlv8.Decode(new byte[] { 5, 10, 1, 2 }));
         }
     }
 

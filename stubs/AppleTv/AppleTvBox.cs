@@ -142,10 +142,10 @@ namespace AppleTvStandIn
 
         static byte[] Tlv(params object[] items)
         {
-            var list = new List<DnsChunk>();
+            var list = new List<Tlv8Item>();
             for (var i = 0; i < items.Length; i += 2)
-                list.Add(new DnsChunk { Type = (int)items[i], Value = (byte[])items[i + 1], Size = ((byte[])items[i + 1]).Length });
-            return DnsChunker.EncodeRecords(list);
+                list.Add(new Tlv8Item { Type = (int)items[i], Value = (byte[])items[i + 1], Size = ((byte[])items[i + 1]).Length });
+            return Tlv8.Encode(list);
         }
 
         static byte[] Hkdf(byte[] secret, string salt, string info)
@@ -223,9 +223,9 @@ namespace AppleTvStandIn
                 lock (this) _stream.Write(frame, 0, frame.Length);
             }
 
-            static List<DnsChunk> PairingData(byte[] payload)
+            static List<Tlv8Item> PairingData(byte[] payload)
             {
-                return DnsChunker.DecodeRecords((byte[])((Dictionary<string, object>)OpackSerializer.Decode(payload))["_pd"]);
+                return Tlv8.Decode((byte[])((Dictionary<string, object>)OpackSerializer.Decode(payload))["_pd"]);
             }
 
             static byte[] PairingFrame(byte[] tlv)
@@ -235,7 +235,7 @@ namespace AppleTvStandIn
 
             void VerifyStart(byte[] payload)
             {
-                _clientEphemeral = DnsChunker.GetRecordBytes(PairingData(payload), 0x03);
+                _clientEphemeral = Tlv8.GetBytes(PairingData(payload), 0x03);
                 X25519.GeneratePrivateKey(new SecureRandom(), _ephemeral);
                 X25519.ScalarMultBase(_ephemeral, 0, _ephemeralPublic, 0);
                 _secret = new byte[32];
@@ -254,19 +254,19 @@ namespace AppleTvStandIn
 
             void VerifyFinish(byte[] payload)
             {
-                List<DnsChunk> inner;
-                try { inner = DnsChunker.DecodeRecords(Open(_verifyKey, Nonce("PV-Msg03"), null, DnsChunker.GetRecordBytes(PairingData(payload), 0x05))); }
+                List<Tlv8Item> inner;
+                try { inner = Tlv8.Decode(Open(_verifyKey, Nonce("PV-Msg03"), null, Tlv8.GetBytes(PairingData(payload), 0x05))); }
                 catch (CryptographicException) { inner = null; }
                 var verifier = new Ed25519Signer();
                 verifier.Init(false, _box._clientKey);
                 var ok = inner != null;
                 if (ok)
                 {
-                    var signed = Join(_clientEphemeral, DnsChunker.GetRecordBytes(inner, 0x01), _ephemeralPublic);
+                    var signed = Join(_clientEphemeral, Tlv8.GetBytes(inner, 0x01), _ephemeralPublic);
                     verifier.BlockUpdate(signed, 0, signed.Length);
-                    ok = verifier.VerifySignature(DnsChunker.GetRecordBytes(inner, 0x0A));
+                    ok = verifier.VerifySignature(Tlv8.GetBytes(inner, 0x0A));
                 }
-                _box.Write("pair-verify M3 from '{0}': signature {1}", inner == null ? "?" : Encoding.UTF8.GetString(DnsChunker.GetRecordBytes(inner, 0x01)), ok ? "valid" : "INVALID");
+                _box.Write("pair-verify M3 from '{0}': signature {1}", inner == null ? "?" : Encoding.UTF8.GetString(Tlv8.GetBytes(inner, 0x01)), ok ? "valid" : "INVALID");
                 if (!ok)
                 {
                     Send(PairingFrame(Tlv(0x06, new byte[] { 4 }, 0x07, new byte[] { 2 })));

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace telbetia
 {
-    internal static partial class DnsChunker
+    internal static partial class Tlv8
     {
-        public static byte GetRecordByte(List<DnsChunk> list, int type, int index)
+        public static byte GetByte(List<Tlv8Item> list, int type, int index)
         {
             var component = list.Find(x => x.Type == type);
 
@@ -17,7 +17,7 @@ namespace telbetia
             return 0;
         }
 
-        public static byte[] GetRecordBytes(List<DnsChunk> list, int type)
+        public static byte[] GetBytes(List<Tlv8Item> list, int type)
         {
             var component = list.Find(x => x.Type == type);
 
@@ -29,60 +29,60 @@ namespace telbetia
             return null;
         }
 
-        public static List<DnsChunk> DecodeRecords(byte[] packet)
+        public static List<Tlv8Item> Decode(byte[] packet)
         {
-            var opackData = new DnsChunk();
-            var state = OPACKState.ExpectingType;
-            var dataList = new List<DnsChunk>();
+            var header = new Tlv8Item();
+            var state = Tlv8State.ExpectingType;
+            var dataList = new List<Tlv8Item>();
 
-            opackData.Type = 0;
+            header.Type = 0;
 
             for (var i = 0; i < packet.Length; ++i)
             {
                 switch (state)
                 {
-                    case OPACKState.ExpectingType:
-                        opackData.Type = packet[i];
-                        state = OPACKState.ExpectingSize;
+                    case Tlv8State.ExpectingType:
+                        header.Type = packet[i];
+                        state = Tlv8State.ExpectingSize;
                         break;
 
-                    case OPACKState.ExpectingSize:
-                        opackData.Size = packet[i];
-                        state = OPACKState.ExpectingData;
+                    case Tlv8State.ExpectingSize:
+                        header.Size = packet[i];
+                        state = Tlv8State.ExpectingData;
                         break;
 
-                    case OPACKState.ExpectingData:
+                    case Tlv8State.ExpectingData:
                         {
-                            if (opackData.Size > packet.Length - i)
+                            if (header.Size > packet.Length - i)
                                 throw new ArgumentException("Record data length is shorter than the record size");
 
-                            var item = dataList.Find(x => x.Type == opackData.Type);
+                            var item = dataList.Find(x => x.Type == header.Type);
 
                             if (item == null)
                             {
-                                var update = new DnsChunk();
-                                update.Type = opackData.Type;
-                                update.Size = opackData.Size;
-                                update.Value = new byte[opackData.Size];
+                                var update = new Tlv8Item();
+                                update.Type = header.Type;
+                                update.Size = header.Size;
+                                update.Value = new byte[header.Size];
 
                                 item = update;
 
-                                System.Array.Copy(packet, i, item.Value, 0, opackData.Size);
+                                System.Array.Copy(packet, i, item.Value, 0, header.Size);
                                 dataList.Add(item);
                             }
                             else
                             {
-                                var newList = new byte[item.Value.Length + opackData.Size];
+                                var newList = new byte[item.Value.Length + header.Size];
 
                                 System.Array.Copy(item.Value, 0, newList, 0, item.Value.Length);
-                                System.Array.Copy(packet, i, newList, item.Value.Length, opackData.Size);
+                                System.Array.Copy(packet, i, newList, item.Value.Length, header.Size);
 
-                                item.Size += opackData.Size;
+                                item.Size += header.Size;
                                 item.Value = newList;
                             }
 
-                            i += opackData.Size - 1;
-                            state = OPACKState.ExpectingType;
+                            i += header.Size - 1;
+                            state = Tlv8State.ExpectingType;
                         }
                         break;
                 }
@@ -91,7 +91,7 @@ namespace telbetia
             return dataList;
         }
 
-        public static byte[] EncodeRecords(List<DnsChunk> list)
+        public static byte[] Encode(List<Tlv8Item> list)
         {
             int dataLength = 0;
 
@@ -145,14 +145,14 @@ namespace telbetia
     /// <summary>
     /// One TLV8 item: its type, its length and its value, joined over fragments.
     /// </summary>
-    internal sealed class DnsChunk
+    internal sealed class Tlv8Item
     {
         public int Type;
         public int Size;
         public byte[] Value;
     }
 
-    internal enum OPACKState
+    internal enum Tlv8State
     {
         ExpectingType,
         ExpectingSize,
