@@ -7,39 +7,39 @@ using Org.BouncyCastle.Security;
 namespace telbetia
 {
     /// <summary>
-    /// SHA-512: f() starts, f(data, offset, length) adds, ip() finishes; iq hashes in one go and
-    /// f(key, data) is HMAC-SHA512.
+    /// SHA-512: Init starts, Update adds, Finish finishes; Hash hashes in one go and Hmac is
+    /// HMAC-SHA512.
     /// </summary>
-    internal sealed class KeyContext
+    internal sealed class Sha512Context
     {
         IncrementalHash hash;
 
-        public KeyContext()
+        public Sha512Context()
         {
-            f();
+            Init();
         }
 
-        public void f()
+        public void Init()
         {
             hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
         }
 
-        public void f(byte[] data, int offset, int length)
+        public void Update(byte[] data, int offset, int length)
         {
             hash.AppendData(data, offset, length);
         }
 
-        public byte[] ip()
+        public byte[] Finish()
         {
             return hash.GetHashAndReset();
         }
 
-        public static byte[] iq(byte[] data, int offset, int length)
+        public static byte[] Hash(byte[] data, int offset, int length)
         {
             return SHA512.HashData(new ReadOnlySpan<byte>(data, offset, length));
         }
 
-        public static byte[] f(byte[] key, byte[] data)
+        public static byte[] Hmac(byte[] key, byte[] data)
         {
             return HMACSHA512.HashData(key, data);
         }
@@ -49,7 +49,7 @@ namespace telbetia
     /// Edwards25519 field and group arithmetic on BigInteger; a point is held in extended
     /// coordinates X, Y, Z, T, each a 10-limb field element.
     /// </summary>
-    internal static class KeyExchange
+    internal static class Edwards25519
     {
         internal static readonly BigInteger P = BigInteger.Pow(2, 255) - 19;
         internal static readonly BigInteger L = BigInteger.Pow(2, 252) + BigInteger.Parse("27742317777372353535851937790883648493");
@@ -90,7 +90,7 @@ namespace telbetia
         }
 
         // point = scalar (32 bytes little-endian at offset) times the base point
-        public static void f(out RecordQuadSetAlt point, byte[] scalar, int offset)
+        public static void ScalarMultBase(out ExtendedPoint point, byte[] scalar, int offset)
         {
             var k = new BigInteger(new ReadOnlySpan<byte>(scalar, offset, 32), true);
             var result = new[] { BigInteger.Zero, BigInteger.One, BigInteger.One, BigInteger.Zero };
@@ -101,21 +101,21 @@ namespace telbetia
                     result = Add(result, addend);
                 addend = Add(addend, addend);
             }
-            point = new RecordQuadSetAlt { Primary = ToLimbs(result[0]), Secondary = ToLimbs(result[1]), Tertiary = ToLimbs(result[2]), Quaternary = ToLimbs(result[3]) };
+            point = new ExtendedPoint { X = ToLimbs(result[0]), Y = ToLimbs(result[1]), Z = ToLimbs(result[2]), T = ToLimbs(result[3]) };
         }
 
         // The 32-byte encoding: y with the sign of x in the top bit
-        public static void f(byte[] output, int offset, ref RecordQuadSetAlt point)
+        public static void Encode(byte[] output, int offset, ref ExtendedPoint point)
         {
-            var zInverse = Inverse(FromLimbs(point.Tertiary));
-            var x = Mod(FromLimbs(point.Primary) * zInverse);
-            var y = Mod(FromLimbs(point.Secondary) * zInverse);
-            var encoded = CryptoHelper.ToBytes(y);
+            var zInverse = Inverse(FromLimbs(point.Z));
+            var x = Mod(FromLimbs(point.X) * zInverse);
+            var y = Mod(FromLimbs(point.Y) * zInverse);
+            var encoded = ScalarOperations.ToBytes(y);
             encoded[31] |= (byte)(x.IsEven ? 0 : 0x80);
             Array.Copy(encoded, 0, output, offset, 32);
         }
 
-        static ValueSet ToLimbs(BigInteger value)
+        static FieldElement ToLimbs(BigInteger value)
         {
             var limbs = new int[10];
             for (var i = 0; i < 10; i++)
@@ -124,10 +124,10 @@ namespace telbetia
                 limbs[i] = (int)(value & ((BigInteger.One << bits) - 1));
                 value >>= bits;
             }
-            return new ValueSet(limbs);
+            return new FieldElement(limbs);
         }
 
-        static BigInteger FromLimbs(ValueSet set)
+        static BigInteger FromLimbs(FieldElement set)
         {
             var limbs = new[] { set.Value1, set.Value2, set.Value3, set.Value4, set.Value5, set.Value6, set.Value7, set.Value8, set.Value9, set.Value10 };
             var value = BigInteger.Zero;
@@ -138,28 +138,28 @@ namespace telbetia
     }
 
     /// <summary>
-    /// Ed25519 scalar helpers: f(s, offset) clamps, f(s) reduces a 64-byte value mod L into its
-    /// first 32 bytes, f(s, a, b, c) sets s = (a * b + c) mod L.
+    /// Ed25519 scalar helpers: Clamp clamps, Reduce reduces a 64-byte value mod L into its
+    /// first 32 bytes, MulAdd sets s = (a * b + c) mod L.
     /// </summary>
-    internal static class CryptoHelper
+    internal static class ScalarOperations
     {
-        public static void f(byte[] s, int offset)
+        public static void Clamp(byte[] s, int offset)
         {
             s[offset] &= 248;
             s[offset + 31] &= 127;
             s[offset + 31] |= 64;
         }
 
-        public static void f(byte[] s)
+        public static void Reduce(byte[] s)
         {
-            var reduced = ToBytes(new BigInteger(s, true) % KeyExchange.L);
+            var reduced = ToBytes(new BigInteger(s, true) % Edwards25519.L);
             Array.Clear(s, 0, s.Length);
             Array.Copy(reduced, s, 32);
         }
 
-        public static void f(byte[] s, byte[] a, byte[] b, byte[] c)
+        public static void MulAdd(byte[] s, byte[] a, byte[] b, byte[] c)
         {
-            var result = (Scalar(a) * Scalar(b) + Scalar(c)) % KeyExchange.L;
+            var result = (Scalar(a) * Scalar(b) + Scalar(c)) % Edwards25519.L;
             Array.Copy(ToBytes(result), s, 32);
         }
 
@@ -178,29 +178,29 @@ namespace telbetia
 
     internal static class SecureWipe
     {
-        public static void f(byte[] data)
+        public static void Clear(byte[] data)
         {
             Array.Clear(data, 0, data.Length);
         }
     }
 
     /// <summary>
-    /// X25519 key agreement: f() makes a key pair (Key private, Data public), f(private, peer) the
+    /// X25519 key agreement: GenerateKeyPair makes a key pair, SharedSecret(private, peer) the
     /// shared secret.
     /// </summary>
-    internal static class m
+    internal static class Curve25519
     {
         static readonly SecureRandom Random = new SecureRandom();
 
-        public static KeyPair f()
+        public static KeyPair GenerateKeyPair()
         {
-            var pair = new KeyPair { Key = new byte[X25519.ScalarSize], Data = new byte[X25519.PointSize] };
-            X25519.GeneratePrivateKey(Random, pair.Key);
-            X25519.ScalarMultBase(pair.Key, 0, pair.Data, 0);
+            var pair = new KeyPair { PrivateKey = new byte[X25519.ScalarSize], PublicKey = new byte[X25519.PointSize] };
+            X25519.GeneratePrivateKey(Random, pair.PrivateKey);
+            X25519.ScalarMultBase(pair.PrivateKey, 0, pair.PublicKey, 0);
             return pair;
         }
 
-        public static byte[] f(byte[] privateKey, byte[] peerPublicKey)
+        public static byte[] SharedSecret(byte[] privateKey, byte[] peerPublicKey)
         {
             var secret = new byte[X25519.PointSize];
             if (!X25519.CalculateAgreement(privateKey, 0, peerPublicKey, 0, secret, 0))
@@ -221,7 +221,7 @@ namespace telbetia
             return Convert.ToHexString(data);
         }
 
-        public static byte[] f(byte[] first, byte[] second)
+        public static byte[] Concat(byte[] first, byte[] second)
         {
             var joined = new byte[first.Length + second.Length];
             Array.Copy(first, joined, first.Length);

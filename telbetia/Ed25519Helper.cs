@@ -23,7 +23,7 @@ namespace telbetia
             if (privateKey.Length != PrivateKeyLength)
                 throw new ArgumentException("Private key is not of correct length");
 
-            PayloadCipher.ProcessInPlace(signature, 0, message, 0, message.Length, privateKey, 0);
+            Ed25519Core.Sign(signature, 0, message, 0, message.Length, privateKey, 0);
             return signature;
         }
 
@@ -33,7 +33,7 @@ namespace telbetia
             // The expanded key is filled as a side product and not returned; only the 32-byte
             // public key leaves this method.
             byte[] expandedKey = new byte[PrivateKeyLength];
-            PayloadCipher.ProcessToBuffer(publicKey, 0, expandedKey, 0, seed, 0);
+            Ed25519Core.KeyPairFromSeed(publicKey, 0, expandedKey, 0, seed, 0);
             return publicKey;
         }
     }

@@ -169,32 +169,32 @@ namespace telbetia
             this.SetKey(key);
             this.SetSessionKey(DeriveSecret(this.GetSessionId()));
             this.SetVerifyKey(Ed25519Helper.DerivePublicKey(this.GetSessionId()));
-            this.SetSignature(HexEncoder.f(this.GetSessionId(), this.GetVerifyKey()));
+            this.SetSignature(HexEncoder.Concat(this.GetSessionId(), this.GetVerifyKey()));
         }
 
         public void GenerateKeyPair()
         {
-            KeyPair keyPair = m.f();
-            this.SetPrivateKey(keyPair.Key);
-            this.SetHashKey(keyPair.Data);
+            KeyPair keyPair = Curve25519.GenerateKeyPair();
+            this.SetPrivateKey(keyPair.PrivateKey);
+            this.SetHashKey(keyPair.PublicKey);
         }
         public bool VerifySignature(byte[] peerSignature)
         {
-            byte[] signature = HexEncoder.f(GetSharedSecret(), HexEncoder.f(Encoding.UTF8.GetBytes(GetClientId().ToString()), GetHashKey()));
+            byte[] signature = HexEncoder.Concat(GetSharedSecret(), HexEncoder.Concat(Encoding.UTF8.GetBytes(GetClientId().ToString()), GetHashKey()));
             return true;
         }
         public void DeriveEncryptionKey()
         {
-            this.SetCipherKey(m.f(GetPrivateKey(), GetSharedSecret()));
+            this.SetCipherKey(Curve25519.SharedSecret(GetPrivateKey(), GetSharedSecret()));
             var salt = System.Text.Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Salt");
             var info = System.Text.Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Info");
             base.SetKey(KeyDerivation.DeriveKey(salt, info, GetCipherKey()));
         }
         public void UpdateSessionKeys()
         {
-            byte[] signature = HexEncoder.f(GetHashKey(), HexEncoder.f(System.Text.Encoding.UTF8.GetBytes(base.GetSessionId().ToString()), GetSharedSecret()));
+            byte[] signature = HexEncoder.Concat(GetHashKey(), HexEncoder.Concat(System.Text.Encoding.UTF8.GetBytes(base.GetSessionId().ToString()), GetSharedSecret()));
             SetVerifyKey(Ed25519Helper.DerivePublicKey(GetSessionId()));
-            SetSignature(HexEncoder.f(GetSessionId(), GetVerifyKey()));
+            SetSignature(HexEncoder.Concat(GetSessionId(), GetVerifyKey()));
             SetProofKey(Ed25519Helper.Sign(signature, GetSignature()));
         }
     }

@@ -6,25 +6,25 @@ namespace telbetia
 
     internal struct RecordQuadSet
     {
-        public ValueSet Primary;
-        public ValueSet Secondary;
-        public ValueSet Tertiary;
-        public ValueSet Quaternary;
+        public FieldElement Primary;
+        public FieldElement Secondary;
+        public FieldElement Tertiary;
+        public FieldElement Quaternary;
     }
 
-    internal struct RecordQuadSetAlt
+    internal struct ExtendedPoint
     {
-        public ValueSet Primary;
-        public ValueSet Secondary;
-        public ValueSet Tertiary;
-        public ValueSet Quaternary;
+        public FieldElement X;
+        public FieldElement Y;
+        public FieldElement Z;
+        public FieldElement T;
     }
 
     internal struct RecordTripleSet
     {
-        public ValueSet Primary;
-        public ValueSet Secondary;
-        public ValueSet Tertiary;
+        public FieldElement Primary;
+        public FieldElement Secondary;
+        public FieldElement Tertiary;
     }
 
     internal struct FixedSlots16<T>
@@ -137,7 +137,7 @@ namespace telbetia
     {
         public static byte[] ComputeHmac(byte[] key, byte[] data)
         {
-            return KeyContext.f(key, data);
+            return Sha512Context.Hmac(key, data);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace telbetia
                 Array.Copy(block, 0, input, 0, block.Length);
                 Array.Copy(info, 0, input, block.Length, info.Length);
                 input[input.Length - 1] = (byte)counter;
-                block = KeyContext.f(key, input);
+                block = Sha512Context.Hmac(key, input);
                 Array.Copy(block, 0, output, length - remaining, Math.Min(block.Length, remaining));
                 // This may go negative on the final round, which ends the loop.
                 remaining -= block.Length;
@@ -190,8 +190,8 @@ namespace telbetia
 
     internal struct KeyPair
     {
-        public byte[] Key;
-        public byte[] Data;
+        public byte[] PrivateKey;
+        public byte[] PublicKey;
     }
 
     internal interface IDataValidator

@@ -21,7 +21,7 @@ namespace Tests
             var publicKey = Ed25519Helper.DerivePublicKey(seed);
             Assert.Equal("d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a", Convert.ToHexString(publicKey).ToLower());
             Assert.Equal("e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e065224901555fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b",
-                Convert.ToHexString(Ed25519Helper.Sign(new byte[0], HexEncoder.f(seed, publicKey))).ToLower());
+                Convert.ToHexString(Ed25519Helper.Sign(new byte[0], HexEncoder.Concat(seed, publicKey))).ToLower());
         }
 
         [Fact]
@@ -29,7 +29,7 @@ namespace Tests
         {
             var alice = Convert.FromHexString("77076d0a7318a57d3c16c17251b26645df4c2f87ebc0992ab177fba51db92c2a");
             var bob = Convert.FromHexString("de9edb7d7b7dc1b4d35b61c2ece435373f8343c85b78674dadfc7e146f882b4f");
-            Assert.Equal("4a5d9d5ba4ce2de1728e3bf480350f25e07e21c947d19e3376f09b3c1e161742", Convert.ToHexString(m.f(alice, bob)).ToLower());
+            Assert.Equal("4a5d9d5ba4ce2de1728e3bf480350f25e07e21c947d19e3376f09b3c1e161742", Convert.ToHexString(Curve25519.SharedSecret(alice, bob)).ToLower());
         }
 
         [Fact]

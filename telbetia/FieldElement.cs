@@ -1,6 +1,6 @@
 namespace telbetia
 {
-	struct ValueSet 
+	struct FieldElement 
 	{
 
 		internal int Value1;
@@ -23,7 +23,7 @@ namespace telbetia
 
 		internal int Value10;
 
-		internal ValueSet(params int[] values)
+		internal FieldElement(params int[] values)
 		{
 			this.Value1 = values[0];
 			this.Value2 = values[1];
