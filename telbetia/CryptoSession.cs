@@ -4,53 +4,53 @@ namespace telbetia
 {
     internal class CryptoSession
     {
-        protected readonly SessionKeys group;
+        protected readonly GroupParameters group;
 
         public CryptoSession()
         {
             group = DefaultGroup;
         }
 
-        public static readonly SessionKeys DefaultGroup = new SessionKeys(HexEncoder.HexStringToByteArray(""), HexEncoder.HexStringToByteArray("05"), 3072);
+        public static readonly GroupParameters DefaultGroup = new GroupParameters(HexEncoder.HexStringToByteArray(""), HexEncoder.HexStringToByteArray("05"), 3072);
 
-        Guid _deviceId;
-        public Guid GetSessionId()
+        Guid _clientId;
+        public Guid GetClientId()
         {
-            return _deviceId;
+            return _clientId;
         }
-        public void SetSessionId(Guid id)
+        public void SetClientId(Guid id)
         {
-            _deviceId = id;
+            _clientId = id;
         }
 
-        byte[] _homePodData;
-        public byte[] GetKey()
+        byte[] _encryptionKey;
+        public byte[] GetEncryptionKey()
         {
-            return _homePodData;
+            return _encryptionKey;
         }
-        public void SetKey(byte[] data)
+        public void SetEncryptionKey(byte[] key)
         {
-            _homePodData = data;
+            _encryptionKey = key;
         }
 
         internal byte[] DeriveSecret(byte[] hash)
         {
-            var agreement = new ModularNumber(group.GetPeerKey());
-            var agreed = new ModularNumber(hash);
-            var encryptedPairingKey = new ModularNumber(group.GetPublicKey());
+            var generator = new ModularNumber(group.GetGenerator());
+            var exponent = new ModularNumber(hash);
+            var modulus = new ModularNumber(group.GetModulus());
 
-            var sharedSecret = agreement.ModPow(agreed, encryptedPairingKey);
+            var sharedSecret = generator.ModPow(exponent, modulus);
             return sharedSecret.ToByteArray();
         }
 
-        public byte[] Encrypt(byte[] irk, byte[] data)
+        public byte[] Encrypt(byte[] data, byte[] nonce)
         {
-            return AeadCipher.Encrypt(GetKey(), null, irk, data);
+            return AeadCipher.Encrypt(GetEncryptionKey(), null, data, nonce);
         }
 
-        public byte[] Decrypt(byte[] irk, byte[] data)
+        public byte[] Decrypt(byte[] data, byte[] nonce)
         {
-            return AeadCipher.Decrypt(GetKey(), null, irk, data);
+            return AeadCipher.Decrypt(GetEncryptionKey(), null, data, nonce);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace telbetia
         const int TlvError = 0x07;
         const int TlvSignature = 0x0A;
 
-        readonly PairingSession2 _keys = new PairingSession2();
+        readonly PairingKeys _keys = new PairingKeys();
         readonly RemoteCredentials _device;
         byte[] _verifyData;
 
@@ -40,11 +40,11 @@ namespace telbetia
         public PairingSession(string boxName, LicenceManifest manifest)
         {
             _device = manifest.FindDevice(boxName);
-            ((CryptoSession)_keys).SetSessionId(new Guid(manifest.Client.GUID));
-            _keys.SetKey(HexEncoder.HexStringToByteArray(manifest.Client.PrivateKey));
+            _keys.SetClientId(new Guid(manifest.Client.GUID));
+            _keys.SetSigningSeed(HexEncoder.HexStringToByteArray(manifest.Client.PrivateKey));
             if (_device != null)
             {
-                _keys.SetSessionId(new Guid(_device.GUID));
+                _keys.SetDeviceId(new Guid(_device.GUID));
                 _keys.SetPeerPublicKey(HexEncoder.HexStringToByteArray(_device.PublicKey));
             }
             _keys.GenerateKeyPair();
@@ -59,7 +59,7 @@ namespace telbetia
             var message = new Dictionary<string, object>();
             if (State == PairingState.M1)
             {
-                message.Add("_pd", Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvState, new byte[] { 1 }), Chunk(TlvPublicKey, _keys.GetHashKey()) }));
+                message.Add("_pd", Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvState, new byte[] { 1 }), Chunk(TlvPublicKey, _keys.GetPublicKey()) }));
                 message.Add("_auTy", 4);
                 return CompanionFramer.WrapFrame(CompanionFramer.FrameType.PV_Start, OpackSerializer.Encode(message));
             }
@@ -95,7 +95,7 @@ namespace telbetia
 
         void ProcessM2(List<Tlv8Item> records)
         {
-            _keys.SetSharedSecret(Tlv8.GetBytes(records, TlvPublicKey));
+            _keys.SetPeerEphemeralKey(Tlv8.GetBytes(records, TlvPublicKey));
             _keys.DeriveEncryptionKey();
 
             List<Tlv8Item> inner;
@@ -122,9 +122,9 @@ namespace telbetia
                 return;
             }
 
-            _keys.UpdateSessionKeys();
-            var clientId = Encoding.UTF8.GetBytes(((CryptoSession)_keys).GetSessionId().ToString());
-            var signed = Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvIdentifier, clientId), Chunk(TlvSignature, _keys.GetProofKey()) });
+            _keys.CreateSignature();
+            var clientId = Encoding.UTF8.GetBytes(_keys.GetClientId().ToString());
+            var signed = Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvIdentifier, clientId), Chunk(TlvSignature, _keys.GetSignature()) });
             _verifyData = Tlv8.Encode(new List<Tlv8Item> { Chunk(TlvState, new byte[] { 3 }), Chunk(TlvEncryptedData, _keys.Encrypt(signed, Encoding.UTF8.GetBytes("PV-Msg03"))) });
             State = PairingState.M3;
         }
@@ -132,9 +132,9 @@ namespace telbetia
         /// <summary>
         /// The X25519 shared secret that the session keys are derived from.
         /// </summary>
-        public byte[] GetSessionKeys()
+        public byte[] GetSharedSecret()
         {
-            return _keys.GetCipherKey();
+            return _keys.GetSharedSecret();
         }
 
         static Tlv8Item Chunk(int type, byte[] value)

@@ -614,7 +614,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                                 // The session reuses the verified socket and the keys from
                                 // pairing. All callbacks are set before StartSession, so early
                                 // events are not lost.
-                                _controller = new CompanionSession(new SocketTransport(_appleTvSocket), _companionVerifier.GetSessionKeys());
+                                _controller = new CompanionSession(new SocketTransport(_appleTvSocket), _companionVerifier.GetSharedSecret());
                                 _controller.SetLogHandler(DebugLog);
                                 _controller.SetTextInputEnded(OnTextFocusChanged);
                                 _controller.SetConnectionChanged(OnAuthenticated);
