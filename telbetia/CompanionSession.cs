@@ -47,7 +47,7 @@ namespace telbetia
 		int _seed;
 		byte[] _readEncryptionKey;
 		byte[] _writeEncryptionKey;
-		IDataValidator _socket;
+		ITransport _socket;
 		ulong _outCount;
 		ulong _inCount;
 		byte[] _textInputPin;
@@ -81,7 +81,7 @@ namespace telbetia
 		/// string, so the read and write names must stay paired as written or neither side can
 		/// decrypt.
 		/// </summary>
-		public CompanionSession(IDataValidator socket, byte[] masterKey)
+		public CompanionSession(ITransport socket, byte[] masterKey)
 		{
 			_socket = socket;
 

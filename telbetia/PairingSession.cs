@@ -146,7 +146,7 @@ namespace telbetia
     /// <summary>
     /// Sends the session's frames on the verified TCP link.
     /// </summary>
-    internal sealed class SocketTransport : IDataValidator
+    internal sealed class SocketTransport : ITransport
     {
         readonly TCPClient _client;
 

@@ -194,7 +194,7 @@ namespace telbetia
         public byte[] PublicKey;
     }
 
-    internal interface IDataValidator
+    internal interface ITransport
     {
         void SendAsync(byte[] data);
         bool IsConnected();
