@@ -44,20 +44,20 @@ namespace telbetia
 
 		#region Variables
 		PowerStatus _power;
-		int _seed;
-		byte[] _readEncryptionKey;
-		byte[] _writeEncryptionKey;
+		int _lastActionId;
+		byte[] _encryptKey;
+		byte[] _decryptKey;
 		ITransport _socket;
 		ulong _outCount;
 		ulong _inCount;
-		byte[] _textInputPin;
+		byte[] _textInputSession;
 		public string ActiveText;
 		public bool TextInputActive;
 		string _pendingText;
 		ulong _sessionId;
-		bool _diposed;
+		bool _disposed;
 		int _tvrcActionId;
-		CTimer _textInputTimer;
+		CTimer _tvrcTimer;
 
 		bool _connected;
 		Action _connectionChanged;
@@ -78,7 +78,7 @@ namespace telbetia
 
 		/// <summary>
 		/// Both keys come from the same master key with an empty salt and differ only in the info
-		/// string, so the read and write names must stay paired as written or neither side can
+		/// string, so the encrypt and decrypt keys must stay paired as written or neither side can
 		/// decrypt.
 		/// </summary>
 		public CompanionSession(ITransport socket, byte[] masterKey)
@@ -86,11 +86,11 @@ namespace telbetia
 			_socket = socket;
 
 			byte[] zeroSalt = Encoding.UTF8.GetBytes("");
-			byte[] readInfo = Encoding.UTF8.GetBytes("ClientEncrypt-main");
-			byte[] writeInfo = Encoding.UTF8.GetBytes("ServerEncrypt-main");
+			byte[] encryptInfo = Encoding.UTF8.GetBytes("ClientEncrypt-main");
+			byte[] decryptInfo = Encoding.UTF8.GetBytes("ServerEncrypt-main");
 
-			_readEncryptionKey = KeyDerivation.DeriveKey(zeroSalt, readInfo, masterKey);
-			_writeEncryptionKey = KeyDerivation.DeriveKey(zeroSalt, writeInfo, masterKey);
+			_encryptKey = KeyDerivation.DeriveKey(zeroSalt, encryptInfo, masterKey);
+			_decryptKey = KeyDerivation.DeriveKey(zeroSalt, decryptInfo, masterKey);
 		}
 
 		#region Properties
@@ -225,28 +225,28 @@ namespace telbetia
 
 		#region Encryption Stuff
 		/// <summary>
-		/// Exchanges the two derived keys; the send path always encrypts with _readEncryptionKey
-		/// and the receive path decrypts with _writeEncryptionKey, so a swap flips both directions
+		/// Exchanges the two derived keys; the send path always encrypts with _encryptKey
+		/// and the receive path decrypts with _decryptKey, so a swap flips both directions
 		/// together.
 		/// </summary>
 		public void SwapKeys()
 		{
-			byte[] temp = _readEncryptionKey;
-			_readEncryptionKey = _writeEncryptionKey;
-			_writeEncryptionKey = temp;
+			byte[] temp = _encryptKey;
+			_encryptKey = _decryptKey;
+			_decryptKey = temp;
 		}
 
 		/// <summary>
 		/// The nonce is the outgoing frame count, so frames must be encrypted in the order they are
-		/// sent; Send holds _sendLock around this for that reason. The length in the flags adds 16
+		/// sent; Send holds _sendLock around this for that reason. The length in the header adds 16
 		/// for the authentication tag appended to the ciphertext.
 		/// </summary>
 		public byte[] EncryptFrame(CompanionFramer.FrameType messageType, byte[] data)
 		{
 			// Increment outgoing counter and build
-			byte[] encCount = MakeCount(_outCount++);
-			byte[] flags = GetFlags(messageType, data.Length + 16);
-			return CompanionFramer.WrapFrame(messageType, AeadCipher.Encrypt(_readEncryptionKey, flags, data, encCount));
+			byte[] nonce = MakeNonce(_outCount++);
+			byte[] header = MakeHeader(messageType, data.Length + 16);
+			return CompanionFramer.WrapFrame(messageType, AeadCipher.Encrypt(_encryptKey, header, data, nonce));
 		}
 
 		/// <summary>
@@ -257,16 +257,16 @@ namespace telbetia
 		{
 			CompanionFramer.FrameType messageType = CompanionFramer.GetFrameType(frame);
 			byte[] payload = CompanionFramer.ExtractPayload(frame);
-			byte[] decCount = MakeCount(_inCount++);
-			byte[] flags = GetFlags(messageType, payload.Length);
-			return AeadCipher.Decrypt(_writeEncryptionKey, flags, payload, decCount);
+			byte[] nonce = MakeNonce(_inCount++);
+			byte[] header = MakeHeader(messageType, payload.Length);
+			return AeadCipher.Decrypt(_decryptKey, header, payload, nonce);
 		}
 
 		/// <summary>
 		/// Builds a 12-byte little-endian nonce from the counter; e.g. 258 gives 02 01 then ten
 		/// zero bytes.
 		/// </summary>
-		byte[] MakeCount(ulong count)
+		byte[] MakeNonce(ulong count)
 		{
 			byte[] r = new byte[12];
 			for (int i = 0; count > 0 && i < 12; count >>= 8)
@@ -278,7 +278,7 @@ namespace telbetia
 		/// Byte 0 holds the frame type and bytes 1 to 3 hold the length big-endian; e.g. length 300
 		/// gives [type, 00, 01, 2C]. Lengths above 24 bits lose their high bits.
 		/// </summary>
-		byte[] GetFlags(CompanionFramer.FrameType messageType, int length)
+		byte[] MakeHeader(CompanionFramer.FrameType messageType, int length)
 		{
 			byte[] r = new byte[4];
 			for (int i = 3; length > 0 && i > 0; length >>= 8)
@@ -315,9 +315,9 @@ namespace telbetia
 
 				// Ids run from 1 up to int.MaxValue and then wrap back to 1, so an id is never 0
 				// or negative.
-				_seed = (_seed % int.MaxValue) + 1;
-				_actions.Add(_seed, type);
-				return _seed;
+				_lastActionId = (_lastActionId % int.MaxValue) + 1;
+				_actions.Add(_lastActionId, type);
+				return _lastActionId;
 			}
 			finally
 			{
@@ -424,7 +424,7 @@ namespace telbetia
 
 						case ActionType.TvrcSessionStart:
 							Log("Session: TVRC Session Started");
-							CancelTextInputTimer();
+							CancelTvrcTimer();
 							FetchAttentionState();
 							RequestAppList();
 							break;
@@ -438,7 +438,7 @@ namespace telbetia
 
 						case ActionType.TextInputStart:
 							Log("Session: Text Input Received");
-							OnTiStart(dict["_c"] as Dictionary<string, object>);
+							OnTextInputStarted(dict["_c"] as Dictionary<string, object>);
 							break;
 
 						case ActionType.FetchAttentionState:
@@ -462,10 +462,10 @@ namespace telbetia
 			}
 		}
 
-		void ProcessSessionMessage(Dictionary<string, object> session)
+		void ProcessSessionMessage(Dictionary<string, object> message)
 		{
 			object val;
-			if (!session.TryGetValue("_i", out val))
+			if (!message.TryGetValue("_i", out val))
 				return;
 
 			string sAction = val as string;
@@ -474,16 +474,16 @@ namespace telbetia
 			{
 				case "TVSystemStatus":
 					Log("Session: Received TVSystemStatus");
-					OnSystemStatus(session["_c"] as Dictionary<string, object>);
+					OnSystemStatus(message["_c"] as Dictionary<string, object>);
 					break;
 				case "NowPlayingInfo":
 					Log("Session: Now Playing Info Received");
-					OnNowPlayingInfo(session["_c"] as Dictionary<string, object>);
+					OnNowPlayingInfo(message["_c"] as Dictionary<string, object>);
 					break;
 				case "_tiC":
 				case "_tiStarted":
 					Log("Session: Text Input Received");
-					OnTiStart(session["_c"] as Dictionary<string, object>);
+					OnTextInputStarted(message["_c"] as Dictionary<string, object>);
 					break;
 				case "_tiStopped":
 					Log("Session: Text Input Over Received");
@@ -608,21 +608,21 @@ namespace telbetia
 			Send(CompanionFramer.FrameType.E_OPACK, data);
 			// If no TVRC reply comes within 2000 ms, the timer asks for the app list anyway; a
 			// reply that arrives first cancels the timer.
-			StartTextInputTimer();
+			StartTvrcTimer();
 		}
 
-		void StartTextInputTimer()
+		void StartTvrcTimer()
 		{
 			try
 			{
 				_callbackLock.Enter();
-				if (_textInputTimer != null)
+				if (_tvrcTimer != null)
 				{
-					_textInputTimer.Stop();
-					_textInputTimer.Dispose();
+					_tvrcTimer.Stop();
+					_tvrcTimer.Dispose();
 				}
 
-				_textInputTimer = new CTimer(OnTextInputTimeout, 2000);
+				_tvrcTimer = new CTimer(OnTvrcTimeout, 2000);
 			}
 			finally
 			{
@@ -630,17 +630,17 @@ namespace telbetia
 			}
 		}
 
-		void CancelTextInputTimer()
+		void CancelTvrcTimer()
 		{
 			try
 			{
 				_callbackLock.Enter();
 
-				if (_textInputTimer != null)
+				if (_tvrcTimer != null)
 				{
-					_textInputTimer.Stop();
-					_textInputTimer.Dispose();
-					_textInputTimer = null;
+					_tvrcTimer.Stop();
+					_tvrcTimer.Dispose();
+					_tvrcTimer = null;
 				}
 			}
 			finally
@@ -653,9 +653,9 @@ namespace telbetia
 		/// TryRemoveAction succeeds only while the TVRC reply is still pending, so the app list is
 		/// not requested twice when the reply and the timeout race.
 		/// </summary>
-		void OnTextInputTimeout(object state)
+		void OnTvrcTimeout(object state)
 		{
-			CancelTextInputTimer();
+			CancelTvrcTimer();
 
 			if (TryRemoveAction(_tvrcActionId))
 				RequestAppList();
@@ -727,7 +727,7 @@ namespace telbetia
 		/// final state depends on the entry order. Text queued by BeginTextInput is sent once the
 		/// session data arrives, and it is dropped afterwards whether or not it was sent.
 		/// </summary>
-		void OnTiStart(Dictionary<string, object> contentDict)
+		void OnTextInputStarted(Dictionary<string, object> contentDict)
 		{
 			foreach (KeyValuePair<string, object> kvp in contentDict)
 			{
@@ -736,7 +736,7 @@ namespace telbetia
 					try
 					{
 						PlistDocument outerDict = PropertyListCodec.Parse((byte[])kvp.Value);
-						_textInputPin = TextInputCodec.GetSessionData(outerDict);
+						_textInputSession = TextInputCodec.GetSessionData(outerDict);
 						ActiveText = TextInputCodec.GetText(outerDict);
 						TextInputActive = true;
 						if (_pendingText != null)
@@ -869,7 +869,7 @@ namespace telbetia
 			SendHidEvent(keypress, false);
 		}
 
-		public void SendHidEvent(int mButton, bool bPressed)
+		public void SendHidEvent(int button, bool pressed)
 		{
 			int actionId = AddAction(ActionType.HidCommand);
 
@@ -879,8 +879,8 @@ namespace telbetia
 			dictionary.Add("_t", 2);
 
 			Dictionary<string, object> valueDict = new Dictionary<string, object>();
-			valueDict.Add("_hBtS", bPressed ? 1 : 2);
-			valueDict.Add("_hidC", mButton);
+			valueDict.Add("_hBtS", pressed ? 1 : 2);
+			valueDict.Add("_hidC", button);
 
 			dictionary.Add("_c", valueDict);
 
@@ -927,7 +927,7 @@ namespace telbetia
 		public void ResetTextInput()
 		{
 			TextInputActive = false;
-			_textInputPin = null;
+			_textInputSession = null;
 			SendTextInputStop();
 			SendTextInputStart();
 		}
@@ -985,7 +985,7 @@ namespace telbetia
 
 				Dictionary<string, object> valueDict = new Dictionary<string, object>();
 				valueDict.Add("_tiV", 1);
-				valueDict.Add("_tiD", PropertyListCodec.Serialize(TextInputCodec.CreateTextChange(_textInputPin, payload)));
+				valueDict.Add("_tiD", PropertyListCodec.Serialize(TextInputCodec.CreateTextChange(_textInputSession, payload)));
 
 				dictionary.Add("_c", valueDict);
 
@@ -1036,11 +1036,11 @@ namespace telbetia
 		/// </summary>
 		protected void DisposeResources(bool disposing)
 		{
-			if (!_diposed)
+			if (!_disposed)
 			{
 				if (disposing)
 				{
-					CancelTextInputTimer();
+					CancelTvrcTimer();
 
 					if (_socket != null && _socket.IsConnected())
 					{
@@ -1049,7 +1049,7 @@ namespace telbetia
 					}
 				}
 
-				CancelTextInputTimer();
+				CancelTvrcTimer();
 
 				try
 				{
@@ -1076,7 +1076,7 @@ namespace telbetia
 					_callbackLock = null;
 				}
 
-				_diposed = true;
+				_disposed = true;
 			}
 		}
 
