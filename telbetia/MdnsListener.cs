@@ -25,13 +25,13 @@ namespace telbetia
         static EventHandler<MdnsLogEventArgs> _debug;
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void AddLogListener(EventHandler<ServiceRecord> handler)
+        public static void AddServiceListener(EventHandler<ServiceRecord> handler)
         {
             _update += handler;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void RemoveLogListener(EventHandler<ServiceRecord> handler)
+        public static void RemoveServiceListener(EventHandler<ServiceRecord> handler)
         {
             _update -= handler;
         }

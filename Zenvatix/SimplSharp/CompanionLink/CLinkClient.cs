@@ -40,11 +40,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         //Connection and session
         private TCPClient _appleTvSocket;
-        private bool _appleTvInitiallyConnected;
-        private PairingSession _companionVerifier;
+        private bool _appleTvSocketConnected;
+        private PairingSession _pairing;
         private CompanionSession _controller;
 
-        private CompanionFramer _messageProcessor;
+        private CompanionFramer _framer;
 
         private bool _processConnection;
 
@@ -58,10 +58,10 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         #region Events
 
-        internal Action beforeStateChanged;
+        internal Action textContentChanged;
         internal Action stateChanged;
+        internal Action powerChanged;
         internal Action appListChanged;
-        internal Action sessionStarted;
         internal Action imageUrlChanged;
         internal Action playingChanged;
         internal Action pausedChanged;
@@ -98,7 +98,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         #region Keep-Alive
 
-        private void OnAuthenticated()
+        private void OnConnectionChanged()
         {
             SetSessionActive(_controller.IsConnected());
             stateChanged();
@@ -106,21 +106,21 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         private void OnAppListChanged()
         {
-            RaiseSessionStarted();
+            RaiseAppListChanged();
         }
 
         private void OnTextFocusChanged()
         {
-            RaiseBeforeStateChanged();
+            RaiseTextContentChanged();
             RaiseTextFocusChanged();
         }
 
         private void OnPowerStatusChanged()
         {
-            RaiseAppListChanged();
+            RaisePowerChanged();
         }
 
-        private void ProcessUpdatedData()
+        private void OnNowPlayingChanged()
         {
             // Artwork is tracked only when an image server key exists, which happens only on the
             // custom processor type.
@@ -197,7 +197,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
             if (_processorType == ProcessorType.Custom)
             {
-                _imageServerKey = ImageServer.RegisterImage(atvName, ImageServerBasePort, onprovidepngfordevice);
+                _imageServerKey = ImageServer.RegisterImage(atvName, ImageServerBasePort, ProvideNowPlayingImage);
             }
 
             LicenceWatcher.StartWatching(licPath);
@@ -209,8 +209,8 @@ namespace Zenvatix.SimplSharp.CompanionLink
             RefreshLicenceManifest();
 
             MdnsListener.Start();
-            MdnsListener.AddLogListener(new EventHandler<ServiceRecord>(OnServiceTrackerTracked));
-            MdnsListener.AddLogListener(new EventHandler<MdnsListener.MdnsLogEventArgs>(OnServiceTrackerOnLog));
+            MdnsListener.AddServiceListener(new EventHandler<ServiceRecord>(OnServiceFound));
+            MdnsListener.AddLogListener(new EventHandler<MdnsListener.MdnsLogEventArgs>(OnDiscoveryLog));
             MdnsListener.SendQuery();
         }
 
@@ -235,14 +235,14 @@ namespace Zenvatix.SimplSharp.CompanionLink
                 return;
             }
             LicenceWatcher.RemoveChangedListener(OnLicenceManagerEvent);
-            MdnsListener.RemoveLogListener(new EventHandler<ServiceRecord>(OnServiceTrackerTracked));
-            MdnsListener.RemoveLogListener(new EventHandler<MdnsListener.MdnsLogEventArgs>(OnServiceTrackerOnLog));
+            MdnsListener.RemoveServiceListener(new EventHandler<ServiceRecord>(OnServiceFound));
+            MdnsListener.RemoveLogListener(new EventHandler<MdnsListener.MdnsLogEventArgs>(OnDiscoveryLog));
         }
 
         public bool AppleTvConnected
         {
             // True only while a socket exists and its last status change reported connected.
-            get { return _appleTvSocket != null && _appleTvInitiallyConnected; }
+            get { return _appleTvSocket != null && _appleTvSocketConnected; }
         }
 
         public bool AppleTvVerified { get; private set; }
@@ -484,7 +484,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                 _appleTvSocket = new TCPClient(appleTvEndpoint, 2000);
 
                 //Watch for changes in the connection status (we don't have data events yet)
-                _appleTvSocket.SocketStatusChange += SocketEventDelegate;
+                _appleTvSocket.SocketStatusChange += OnSocketStatusChange;
 
                 //Kick off a connection attempt
                 var connectResult = _appleTvSocket.ConnectToServer();
@@ -526,7 +526,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                     _appleTvSocket.DisconnectFromServer();
                 }
 
-                _appleTvSocket.SocketStatusChange -= SocketEventDelegate;
+                _appleTvSocket.SocketStatusChange -= OnSocketStatusChange;
                 _appleTvSocket.Dispose();
                 _appleTvSocket = null;
             }
@@ -536,12 +536,12 @@ namespace Zenvatix.SimplSharp.CompanionLink
             }
         }
 
-        private void SocketEventDelegate(TCPClient client, SocketStatus status)
+        private void OnSocketStatusChange(TCPClient client, SocketStatus status)
         {
             // The connected flag is read from the stored socket, not from the status argument.
             // Every status change, including a reconnect, clears verification and session state
             // before anything else is reported.
-            _appleTvInitiallyConnected = _appleTvSocket.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
+            _appleTvSocketConnected = _appleTvSocket.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
             Log("Apple TV '{0}' is '{1}'", _appleTvName, status);
             SetVerified(false);
             SetSessionActive(false);
@@ -551,17 +551,17 @@ namespace Zenvatix.SimplSharp.CompanionLink
             // is joined to new data. It must exist before the first receive is armed, and
             // verification starts only after receiving is armed, so the reply to M1 cannot be
             // missed.
-            if (_appleTvInitiallyConnected)
+            if (_appleTvSocketConnected)
             {
-                _messageProcessor = new CompanionFramer();
-                _messageProcessor.SetFrameHandler(ProcessData);
+                _framer = new CompanionFramer();
+                _framer.SetFrameHandler(ProcessFrame);
 
-                _appleTvSocket.ReceiveDataAsync(ReceiveDataDelegate, null);
+                _appleTvSocket.ReceiveDataAsync(OnDataReceived, null);
                 StartVerification();
             }
         }
 
-        private void ReceiveDataDelegate(TCPClient client, int numberOfBytesReceived, object o)
+        private void OnDataReceived(TCPClient client, int numberOfBytesReceived, object o)
         {
             // A fault in one buffer is logged and swallowed so that the receive loop keeps
             // running.
@@ -569,7 +569,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             {
                 if (numberOfBytesReceived > 0)
                 {
-                    _messageProcessor.Feed(client.IncomingDataBuffer, numberOfBytesReceived);
+                    _framer.Feed(client.IncomingDataBuffer, numberOfBytesReceived);
                 }
             }
             catch (Exception ex)
@@ -582,25 +582,25 @@ namespace Zenvatix.SimplSharp.CompanionLink
             // current buffer.
             if (CanOperate() && client != null && client.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED)
             {
-                client.ReceiveDataAsync(ReceiveDataDelegate, null);
+                client.ReceiveDataAsync(OnDataReceived, null);
             }
         }
 
-        private void ProcessData(byte[] dataBytes)
+        private void ProcessFrame(byte[] frame)
         {
-            switch (CompanionFramer.GetFrameType(dataBytes))
+            switch (CompanionFramer.GetFrameType(frame))
             {
                 case CompanionFramer.FrameType.PV_Next:
-                    if (_companionVerifier != null)
+                    if (_pairing != null)
                     {
-                        _companionVerifier.ProcessMessage(CompanionFramer.ExtractPayload(dataBytes));
-                        switch (_companionVerifier.State)
+                        _pairing.ProcessMessage(CompanionFramer.ExtractPayload(frame));
+                        switch (_pairing.State)
                         {
                             // After the box answers M1, the session reaches M3. This side then
                             // sends its verify message and waits for the final step.
                             case PairingSession.PairingState.M3:
                                 DebugLog("Initiating verification...");
-                                var verify = _companionVerifier.GetResponse();
+                                var verify = _pairing.GetResponse();
                                 _appleTvSocket.SendData(verify, verify.Length);
                                 break;
                             // Verified is raised before the command session exists, so a state
@@ -614,20 +614,20 @@ namespace Zenvatix.SimplSharp.CompanionLink
                                 // The session reuses the verified socket and the keys from
                                 // pairing. All callbacks are set before StartSession, so early
                                 // events are not lost.
-                                _controller = new CompanionSession(new SocketTransport(_appleTvSocket), _companionVerifier.GetSharedSecret());
+                                _controller = new CompanionSession(new SocketTransport(_appleTvSocket), _pairing.GetSharedSecret());
                                 _controller.SetLogHandler(DebugLog);
                                 _controller.SetTextInputEnded(OnTextFocusChanged);
-                                _controller.SetConnectionChanged(OnAuthenticated);
+                                _controller.SetConnectionChanged(OnConnectionChanged);
                                 _controller.SetAppListChanged(OnAppListChanged);
                                 _controller.SetPowerStatusChanged(OnPowerStatusChanged);
-                                _controller.SetNowPlayingChanged(ProcessUpdatedData);
+                                _controller.SetNowPlayingChanged(OnNowPlayingChanged);
                                 _controller.StartSession();
                                 break;
                             case PairingSession.PairingState.BadIdentifier:
                                 Log("Verification error. The Apple TV Identifier doesn't match the paired value.");
                                 break;
                             default:
-                                Log("Verifying failed: {0}", _companionVerifier.State);
+                                Log("Verifying failed: {0}", _pairing.State);
                                 break;
                         }
                     }
@@ -641,7 +641,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                     // because there is no session to decode them.
                     if (_controller != null)
                     {
-                        _controller.HandleFrame(dataBytes);
+                        _controller.HandleFrame(frame);
                     }
                     break;
                 // A no-op frame from the box is answered with a no-op, which keeps the link alive.
@@ -653,7 +653,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                     }
                     break;
                 default:
-                    Log("Unhandled Companion Protocol Frame Type! '{0}'", CompanionFramer.GetFrameType(dataBytes));
+                    Log("Unhandled Companion Protocol Frame Type! '{0}'", CompanionFramer.GetFrameType(frame));
                     break;
             }
         }
@@ -664,8 +664,8 @@ namespace Zenvatix.SimplSharp.CompanionLink
             // A new pairing session is made for each connect, so state from an earlier attempt
             // never carries over. It is named after the configured device and bound to the current
             // manifest.
-            _companionVerifier = new PairingSession(_appleTvName, _licenceManifest);
-            var m1 = _companionVerifier.GetResponse();
+            _pairing = new PairingSession(_appleTvName, _licenceManifest);
+            var m1 = _pairing.GetResponse();
             _appleTvSocket.SendData(m1, m1.Length);
         }
         #endregion
@@ -815,7 +815,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         #region Service Discovery Refresh
         public bool AppleTvFound { get; private set; }
-        private void OnServiceTrackerTracked(object sender, ServiceRecord e)
+        private void OnServiceFound(object sender, ServiceRecord e)
         {
             // Advertisements are matched on the name alone, ignoring case. An address or port
             // change is recorded, and takes effect on the next connect, not on the current link.
@@ -974,9 +974,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
         #endregion
 
         #region Internal Action Methods
-        internal void RaiseBeforeStateChanged()
+        internal void RaiseTextContentChanged()
         {
-            var handler = beforeStateChanged;
+            var handler = textContentChanged;
             if (handler != null)
             {
                 handler();
@@ -1001,18 +1001,18 @@ namespace Zenvatix.SimplSharp.CompanionLink
             }
         }
 
-        internal void RaiseAppListChanged()
+        internal void RaisePowerChanged()
         {
-            var handler = appListChanged;
+            var handler = powerChanged;
             if (handler != null)
             {
                 handler();
             }
         }
 
-        internal void RaiseSessionStarted()
+        internal void RaiseAppListChanged()
         {
-            var handler = sessionStarted;
+            var handler = appListChanged;
             if (handler != null)
             {
                 handler();
@@ -1104,7 +1104,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             set { _debug = value; }
         }
 
-        private void OnServiceTrackerOnLog(object sender, MdnsListener.MdnsLogEventArgs e)
+        private void OnDiscoveryLog(object sender, MdnsListener.MdnsLogEventArgs e)
         {
             DebugLog("{0}", e.GetMessage());
         }
@@ -1141,7 +1141,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
         public delegate void CLinkLogDelegate(string msg);
         #endregion
 
-        private byte[] onprovidepngfordevice()
+        private byte[] ProvideNowPlayingImage()
         {
             return NowPlayingImage;
         }

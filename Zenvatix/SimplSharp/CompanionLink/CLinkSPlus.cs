@@ -47,9 +47,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
 					// chosen at startup.
 					var FilePath = GetLicenceFilePath();
 					client.stateChanged = OnStatusChanged;
-					client.sessionStarted = OnAppListChanged;
-					client.beforeStateChanged = OnTextContentChanged;
-					client.appListChanged = OnPowerChanged;
+					client.appListChanged = OnAppListChanged;
+					client.textContentChanged = OnTextContentChanged;
+					client.powerChanged = OnPowerChanged;
 					client.playingChanged = OnNowPlayingIsPlayingChanged;
 					client.pausedChanged = OnNowPlayingIsPausedChanged;
 					client.notPlayingChanged = OnNowPlayingNotPlayingChanged;
