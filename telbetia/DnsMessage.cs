@@ -8,15 +8,15 @@ namespace telbetia
     /// <summary>
     /// A multicast DNS packet. Queries are encoded with the owner records in DNSAnswers placed in
     /// the additional section; a decoded response keeps every record of every section in
-    /// DNSAnswers, names uncompressed in wire form. PTR records are PacketBuffers with the target
-    /// as Inner; A and TXT records are PacketBuffers with the data as Payload.
+    /// DNSAnswers, names uncompressed in wire form. PTR records are DataRecords with the target
+    /// as Inner; A and TXT records are DataRecords with the data as Payload.
     /// </summary>
     internal sealed class DnsMessage
     {
         public List<DnsRecord> DNSQueries = new List<DnsRecord>();
         public List<DnsRecord> DNSAnswers = new List<DnsRecord>();
 
-        public static bool ContainsKey(byte[] buffer, int length, byte[] key)
+        public static bool ContainsBytes(byte[] buffer, int length, byte[] key)
         {
             for (var i = 0; i + key.Length <= length; i++)
             {
@@ -29,7 +29,7 @@ namespace telbetia
             return false;
         }
 
-        public static byte[] ParseDomainName(string name)
+        public static byte[] EncodeDomainName(string name)
         {
             var output = new List<byte>();
             foreach (var label in name.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
@@ -54,7 +54,7 @@ namespace telbetia
         {
             var additional = 0;
             foreach (var record in DNSAnswers)
-                additional += record is DnsRecordSet ? 1 : 0;
+                additional += record is OptRecord ? 1 : 0;
 
             var output = new List<byte>();
             Write16(output, 0);
@@ -66,23 +66,23 @@ namespace telbetia
 
             foreach (var query in DNSQueries)
             {
-                output.AddRange(query.RecordData);
+                output.AddRange(query.Name);
                 Write16(output, (int)(query.Type == 0 ? RecordType.RR_PTR : query.Type));
                 Write16(output, query.Class);
             }
             foreach (var record in DNSAnswers)
-                if (!(record is DnsRecordSet))
+                if (!(record is OptRecord))
                     WriteRecord(output, record);
             foreach (var record in DNSAnswers)
-                if (record is DnsRecordSet)
+                if (record is OptRecord)
                     WriteRecord(output, record);
             return output.ToArray();
         }
 
         static void WriteRecord(List<byte> output, DnsRecord record)
         {
-            var set = record as DnsRecordSet;
-            output.AddRange(set != null ? new byte[] { 0 } : record.RecordData);
+            var set = record as OptRecord;
+            output.AddRange(set != null ? new byte[] { 0 } : record.Name);
             Write16(output, (int)record.Type);
             Write16(output, record.Class);
             Write16(output, (int)(record.TimeToLive >> 16));
@@ -91,9 +91,9 @@ namespace telbetia
             var data = new List<byte>();
             if (set != null)
             {
-                foreach (var option in set.RecordData)
+                foreach (var option in set.Options)
                 {
-                    Write16(data, option.Port);
+                    Write16(data, option.Code);
                     Write16(data, option.Data.Length);
                     data.AddRange(option.Data);
                 }
@@ -178,7 +178,7 @@ namespace telbetia
                     switch (type)
                     {
                         case RecordType.RR_PTR:
-                            record = new PacketBuffer(name, new DnsRecord(ReadName(data, length, ref at)));
+                            record = new DataRecord(name, new DnsRecord(ReadName(data, length, ref at)));
                             break;
                         case RecordType.Service:
                             at += 6;
@@ -188,7 +188,7 @@ namespace telbetia
                             record = srv;
                             break;
                         default:
-                            var payload = new PacketBuffer(name, null);
+                            var payload = new DataRecord(name, null);
                             payload.Payload = new byte[size];
                             Array.Copy(data, position, payload.Payload, 0, size);
                             record = payload;
@@ -212,7 +212,7 @@ namespace telbetia
         {
             foreach (var record in DNSAnswers)
             {
-                if (record.Type == type && record is T && string.Equals(NameText(record.RecordData), name, StringComparison.OrdinalIgnoreCase))
+                if (record.Type == type && record is T && string.Equals(NameText(record.Name), name, StringComparison.OrdinalIgnoreCase))
                     return (T)record;
             }
             return null;
@@ -221,14 +221,14 @@ namespace telbetia
         /// <summary>
         /// The instance names that PTR records give for a service.
         /// </summary>
-        public List<string> Queries(string service)
+        public List<string> ServiceInstances(string service)
         {
             var instances = new List<string>();
             foreach (var record in DNSAnswers)
             {
-                var pointer = record as PacketBuffer;
-                if (pointer != null && record.Type == RecordType.RR_PTR && string.Equals(NameText(record.RecordData), service, StringComparison.OrdinalIgnoreCase))
-                    instances.Add(NameText(pointer.Inner.RecordData));
+                var pointer = record as DataRecord;
+                if (pointer != null && record.Type == RecordType.RR_PTR && string.Equals(NameText(record.Name), service, StringComparison.OrdinalIgnoreCase))
+                    instances.Add(NameText(pointer.Inner.Name));
             }
             return instances;
         }
@@ -247,14 +247,14 @@ namespace telbetia
         public IPAddress ServiceIPAddress(string instance)
         {
             var srv = Find<SrvRecord>(RecordType.Service, instance);
-            var address = srv == null ? null : Find<PacketBuffer>(RecordType.A, NameText(srv.data));
+            var address = srv == null ? null : Find<DataRecord>(RecordType.A, NameText(srv.data));
             return address == null || address.Payload.Length != 4 ? null : new IPAddress(address.Payload);
         }
 
         public Dictionary<string, string> ServiceProperties(string instance)
         {
             var properties = new Dictionary<string, string>();
-            var txt = Find<PacketBuffer>(RecordType.RR_TXT, instance);
+            var txt = Find<DataRecord>(RecordType.RR_TXT, instance);
             if (txt == null)
                 return properties;
             for (var i = 0; i < txt.Payload.Length; i += txt.Payload[i] + 1)
@@ -269,13 +269,13 @@ namespace telbetia
     }
 
     /// <summary>
-    /// The EDNS0 OPT record sent with a query; each option's code is its Port.
+    /// The EDNS0 OPT record sent with a query, with its options.
     /// </summary>
-    internal sealed class DnsRecordSet : DnsRecord
+    internal sealed class OptRecord : DnsRecord
     {
-        public new List<DnsRecordData> RecordData = new List<DnsRecordData>();
+        public List<EdnsOption> Options = new List<EdnsOption>();
 
-        public DnsRecordSet(byte[] name)
+        public OptRecord(byte[] name)
             : base(name)
         {
             Type = RecordType.RR_OPT;

@@ -15,17 +15,17 @@ namespace telbetia
 		private static readonly Dictionary<string, Func<byte[]>> _tokenImage = new Dictionary<string, Func<byte[]>>();
 
 		// Registers the source's NowPlaying image provider on the shared server and returns the local relative URL to fetch it.
-		public static string RegisterImage(string appName, ushort appID, Func<byte[]> imageGetter)
+		public static string RegisterImage(string name, ushort basePort, Func<byte[]> imageGetter)
 		{
 			try {
 				_lock.Enter();
 
-				var port = appID + GetThisSystemSuffix();
+				var port = basePort + GetThisSystemSuffix();
 				if (!EnsureServerRunning(port)) {
 					return null;
 				}
 
-				var token = GetUniqueToken(appName);
+				var token = GetUniqueToken(name);
 				_tokenImage.Add(token, imageGetter);
 				return "/" + token + "/NowPlaying.jpg";
 			}
@@ -35,12 +35,12 @@ namespace telbetia
 		}
 
 		// Removes a source provider and stops the shared server when it was the last registered source.
-		public static void UnregisterImage(string appName)
+		public static void UnregisterImage(string imagePath)
 		{
 			try {
 				_lock.Enter();
 
-				var token = GetTokenFromPath(appName);
+				var token = GetTokenFromPath(imagePath);
 				if (token == null || !_tokenImage.Remove(token)) {
 					return;
 				}
@@ -150,9 +150,9 @@ namespace telbetia
 			return parts[0].ToLower();
 		}
 
-		private static string GetUniqueToken(string appName)
+		private static string GetUniqueToken(string name)
 		{
-			var baseToken = SanitizeToken(appName);
+			var baseToken = SanitizeToken(name);
 			var token = baseToken;
 			var suffix = 2;
 			while (_tokenImage.ContainsKey(token)) {
@@ -162,10 +162,10 @@ namespace telbetia
 			return token;
 		}
 
-		private static string SanitizeToken(string appName)
+		private static string SanitizeToken(string name)
 		{
 			var token = new StringBuilder();
-			var lower = appName.ToLower();
+			var lower = name.ToLower();
 			for (var i = 0; i < lower.Length; i++) {
 				var c = lower[i];
 				token.Append(Char.IsLetterOrDigit(c) && c < 128 ? c : '-');

@@ -61,7 +61,7 @@ namespace telbetia
 
     internal class DnsRecord
     {
-        public byte[] RecordData;
+        public byte[] Name;
         public RecordType Type;
         public ushort Class;
         public uint TimeToLive;
@@ -70,9 +70,9 @@ namespace telbetia
         /// Class defaults to 1 and the lifetime to 120 seconds; subclasses overwrite these as
         /// needed.
         /// </summary>
-        public DnsRecord(byte[] recordData)
+        public DnsRecord(byte[] name)
         {
-            this.RecordData = recordData;
+            this.Name = name;
             this.Class = 1;
             this.TimeToLive = 120;
         }
@@ -86,8 +86,8 @@ namespace telbetia
         /// The bitmap has one bit per type code, most significant bit first, so type 47 sets bit
         /// 0x01 of byte 5 and type 33 sets bit 0x40 of byte 4.
         /// </summary>
-        public NsecRecord(byte[] recordData, RecordType[] types)
-            : base(recordData)
+        public NsecRecord(byte[] name, RecordType[] types)
+            : base(name)
         {
             this.Type = RecordType.RR_NSEC;
             // The top bit set on the class value marks the record as cache-flush on top of class

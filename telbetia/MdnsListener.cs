@@ -175,13 +175,13 @@ namespace telbetia
         {
             try
             {
-                if (received > 0 && DnsMessage.ContainsKey(s.IncomingDataBuffer, received, _mdnsPrefix))
+                if (received > 0 && DnsMessage.ContainsBytes(s.IncomingDataBuffer, received, _mdnsPrefix))
                 {
                     var packet = new DnsMessage();
 
                     if (packet.DecodePacket(s.IncomingDataBuffer, (ushort)received))
                     {
-                        var deviceQuery = packet.Queries("_companion-link._tcp.local");
+                        var deviceQuery = packet.ServiceInstances("_companion-link._tcp.local");
 
                         if (deviceQuery != null && deviceQuery.Count > 0 && packet.ContainsService(deviceQuery[0]))
                         {
@@ -248,17 +248,17 @@ namespace telbetia
 
             foreach (string query in queries)
             {
-                packet.DNSQueries.Add(new DnsRecord(DnsMessage.ParseDomainName(query)));
+                packet.DNSQueries.Add(new DnsRecord(DnsMessage.EncodeDomainName(query)));
             }
 
-            var answer = new DnsRecordSet(null);
+            var answer = new OptRecord(null);
 
             var rdata = new byte[8];
             rdata[0] = (byte)0;                                                 // Always zero, OS X weirdness
             rdata[1] = (byte)124;                                               // Always 124, OS X weirdness
             System.Array.Copy(_localMac, 0, rdata, 2, 6);   // Our MAC address
 
-            answer.RecordData.Add(new DnsRecordData(4, rdata));
+            answer.Options.Add(new EdnsOption(4, rdata));
             packet.DNSAnswers.Add(answer);
 
             return packet;

@@ -1,13 +1,13 @@
 namespace telbetia
 {
-	sealed class PacketBuffer : DnsRecord
+	sealed class DataRecord : DnsRecord
 	{
 
 		public DnsRecord Inner;
 
 		public byte[] Payload;
 
-		public PacketBuffer(byte[] name, DnsRecord inner)
+		public DataRecord(byte[] name, DnsRecord inner)
 			: base(name)
 		{
 
