@@ -781,7 +781,7 @@ namespace telbetia
                 }
                 else if (number >= 0 && number <= 39)
                 {
-                    buffer[position++] = (byte)(0x08 + number);
+                    buffer[position++] = (byte)((int)OpackType.Integer0 + number);
                 }
                 else if (number > 0)
                 {
@@ -802,7 +802,7 @@ namespace telbetia
                 }
                 else if (number >= 0 && number <= 39)
                 {
-                    buffer[position++] = (byte)(0x08 + (int)number);
+                    buffer[position++] = (byte)((int)OpackType.Integer0 + (int)number);
                 }
                 else if (number > 0)
                 {
@@ -819,7 +819,7 @@ namespace telbetia
 
                 if (number >= 0 && number <= 39)
                 {
-                    buffer[position++] = (byte)(0x08 + (int)number);
+                    buffer[position++] = (byte)((int)OpackType.Integer0 + (int)number);
                 }
                 else 
                 {
@@ -831,31 +831,31 @@ namespace telbetia
                 string text = (value as string);
                 int count = Encoding.UTF8.GetByteCount(text);
 
-                if (count <= 0x60 - 0x40)
+                if (count <= (int)OpackType.String32 - (int)OpackType.String0)
                 {
-                    buffer[position++] = (byte)(0x40 + count);
+                    buffer[position++] = (byte)((int)OpackType.String0 + count);
                 }
                 else if (count < 0x100)
                 {
-                    buffer[position++] = 0x61;
+                    buffer[position++] = (byte)OpackType.StringLen1;
                     buffer[position++] = (byte)count;
                 }
                 else if (count < 0x10000)
                 {
-                    buffer[position++] = 0x62;
+                    buffer[position++] = (byte)OpackType.StringLen2;
                     buffer[position++] = (byte)(count & 0xff);
                     buffer[position++] = (byte)(count >> 8 & 0xff);
                 }
                 else if (count < 0x1000000)
                 {
-                    buffer[position++] = 0x63;
+                    buffer[position++] = (byte)OpackType.StringLen3;
                     buffer[position++] = (byte)(count & 0xff);
                     buffer[position++] = (byte)(count >> 8 & 0xff);
                     buffer[position++] = (byte)(count >> 16 & 0xff);
                 }
                 else
                 {
-                    buffer[position++] = 0x64;
+                    buffer[position++] = (byte)OpackType.StringLen4;
                     buffer[position++] = (byte)(count & 0xff);
                     buffer[position++] = (byte)(count >> 8 & 0xff);
                     buffer[position++] = (byte)(count >> 16 & 0xff);
@@ -871,24 +871,24 @@ namespace telbetia
                 // byte[]
                 byte[] raw = (value as byte[]);
 
-                if (raw.Length <= 0x90 - 0x70)
+                if (raw.Length <= (int)OpackType.Raw32 - (int)OpackType.Raw0)
                 {
-                    buffer[position++] = (byte)(0x70 + raw.Length);
+                    buffer[position++] = (byte)((int)OpackType.Raw0 + raw.Length);
                 }
                 else if (raw.Length < 0x100)
                 {
-                    buffer[position++] = 0x91; // Second Byte (Len)
+                    buffer[position++] = (byte)OpackType.RawLen1Byte; // Second Byte (Len)
                     buffer[position++] = (byte)(raw.Length);
                 }
                 else if (raw.Length < 0x10000)
                 {
-                    buffer[position++] = 0x92;
+                    buffer[position++] = (byte)OpackType.RawLen2Bytes;
                     buffer[position++] = (byte)(raw.Length);
                     buffer[position++] = (byte)(raw.Length >> 8);
                 }
                 else
                 {
-                    buffer[position++] = 0x93;
+                    buffer[position++] = (byte)OpackType.RawLen4Bytes;
                     buffer[position++] = (byte)(raw.Length);
                     buffer[position++] = (byte)(raw.Length >> 8);
                     buffer[position++] = (byte)(raw.Length >> 16);
@@ -910,7 +910,7 @@ namespace telbetia
                 }
                 else
                 {
-                    buffer[position++] = (byte)(0xd0 + items.Length);
+                    buffer[position++] = (byte)((int)OpackType.Array + items.Length);
                 }
 
                 foreach (string item in items)
@@ -921,7 +921,7 @@ namespace telbetia
                 if (items.Length >= 15)
                 {
                     // 0x03 terminator
-                    buffer[position++] = 0x3;
+                    buffer[position++] = (byte)OpackType.Terminator;
                 }
             }
             else if (value is Dictionary<string, object>)
@@ -935,7 +935,7 @@ namespace telbetia
                 }
                 else
                 {
-                    buffer[position++] = (byte)(0xe0 + dictionary.Count);
+                    buffer[position++] = (byte)((int)OpackType.Dictionary + dictionary.Count);
                 }
 
                 foreach (string key in dictionary.Keys)

@@ -94,7 +94,7 @@ namespace telbetia
         /// <param name="offset">The offset of the integer; moved past it on return.</param>
         private static int ReadCount(byte[] source, ref long offset)
         {
-            if ((source[offset] >> 4) != 0x1)
+            if ((source[offset] >> 4) != (int)Marker.IntegerMarker)
             {
                 throw new FormatException("Invalid format - Expected an integer");
             }
@@ -468,7 +468,7 @@ namespace telbetia
             else if (value is UidValue)
             {
                 var bytes = ((ByteBuffer)(UidValue)value).GetData();
-                memoryStream.WriteByte((byte)(0x80 + (bytes.Length - 1)));
+                memoryStream.WriteByte((byte)(((int)Marker.Uid << 4) + (bytes.Length - 1)));
                 memoryStream.Write(bytes, 0, bytes.Length);
             }
             else if (value is ByteBuffer)
@@ -544,7 +544,7 @@ namespace telbetia
         private static void WriteInteger(MemoryStream output, long value)
         {
             var len = value < 0 ? 3 : GetIntegerPower(value);
-            output.WriteByte((byte)((1 << 4) + len));
+            output.WriteByte((byte)(((int)Marker.IntegerMarker << 4) + len));
 
             // Write the number
             WriteBigEndian(output, value, 1 << len);
