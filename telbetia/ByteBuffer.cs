@@ -57,7 +57,7 @@ namespace telbetia
         /// <returns></returns>
         public override bool Equals(PlistNode other)
         {
-            ByteBuffer buffer = (object)other as ByteBuffer;
+            ByteBuffer buffer = other as ByteBuffer;
 
             if (buffer == null || this.GetData().Length != buffer.GetData().Length)
             {

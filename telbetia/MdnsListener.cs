@@ -254,8 +254,8 @@ namespace telbetia
             var answer = new OptRecord(null);
 
             var rdata = new byte[8];
-            rdata[0] = (byte)0;                                                 // Always zero, OS X weirdness
-            rdata[1] = (byte)124;                                               // Always 124, OS X weirdness
+            rdata[0] = 0;                                                       // Always zero, OS X weirdness
+            rdata[1] = 124;                                                     // Always 124, OS X weirdness
             System.Array.Copy(_localMac, 0, rdata, 2, 6);   // Our MAC address
 
             answer.Options.Add(new EdnsOption(4, rdata));

@@ -151,7 +151,7 @@ namespace telbetia
             var parsed = result as ValueNode<int>;
             if (parsed == null) return null;
 
-            return (double)parsed.GetValue();
+            return parsed.GetValue();
         }
 
         private static byte[] ResolveData(PlistDictionary info, string key, PlistArray objects)

@@ -467,7 +467,7 @@ namespace telbetia
             }
             else if (value is UidValue)
             {
-                var bytes = ((ByteBuffer)(UidValue)value).GetData();
+                var bytes = ((ByteBuffer)value).GetData();
                 memoryStream.WriteByte((byte)(((int)Marker.Uid << 4) + (bytes.Length - 1)));
                 memoryStream.Write(bytes, 0, bytes.Length);
             }

@@ -16,7 +16,7 @@ namespace telbetia
         {
             // Defaults
             Type = RecordType.Service;
-            Class = (UInt16)0x8001;         // Cache Flush
+            Class = 0x8001;                 // Cache Flush
             // Per Protocol
             priority = 0;
             weight = 0;

@@ -64,10 +64,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 				}
 				else
 				{
-					string message = "Apple TV '{0}' has ALREADY been initialised";
-					object[] args = new object[1];
-					args[0] = name.ToString();
-					Log(message, args);
+					Log("Apple TV '{0}' has ALREADY been initialised", new object[] { name.ToString() });
 				}
 			}
 			finally
@@ -220,26 +217,22 @@ namespace Zenvatix.SimplSharp.CompanionLink
 		/// <summary>
 		/// Maps true to 1 and false to 0, because SIMPL+ digital outputs take ushort.
 		/// </summary>
-		void Notify(CLinkSPlus.SPlusUshortDelegate handler, bool value)
+		void Notify(SPlusUshortDelegate handler, bool value)
 		{
 			Notify(handler, (ushort)(value ? 1 : 0));
 		}
 
-		void Notify(CLinkSPlus.SPlusUshortDelegate handler, ushort value)
+		void Notify(SPlusUshortDelegate handler, ushort value)
 		{
-			// The delegate is copied to a local before the null check, so a handler cleared
-			// between the check and the call is not invoked as null.
-			CLinkSPlus.SPlusUshortDelegate aUshortDel = handler;
-			if (aUshortDel != null)
-				aUshortDel(value);
+			if (handler != null)
+				handler(value);
 		}
 
-		void Notify(CLinkSPlus.SPlusStringDelegate handler, string value)
+		void Notify(SPlusStringDelegate handler, string value)
 		{
-			CLinkSPlus.SPlusStringDelegate aStringDel = handler;
 			// The string is converted implicitly to SimplSharpString for the SIMPL+ side.
-			if (aStringDel != null)
-				aStringDel(value);
+			if (handler != null)
+				handler(value);
 		}
 
 		public SPlusUshortDelegate UpdateConfigLoaded { get; set; }
