@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test a job of the plan, through the module as the SIMPL host joins it, against the box
+    /// One test a job, through the module as the SIMPL host joins it, against the box
     /// and licence service stand-ins.
     /// </summary>
     [Collection("module")]
@@ -37,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J1_StartLoadsTheLicenceFileAndRunsTheTrialForAWrongKey()
+        public void StartLoadsTheLicenceFileAndRunsTheTrialForAWrongKey()
         {
             Assert.Equal("1", _f.LivingRoom["CONFIGLOADED"]);
             Assert.Equal("1", _f.LivingRoom["TRIALMODEACTIVE"]);
@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_DiscoveryMatchesTheBoxNameOnly()
+        public void DiscoveryMatchesTheBoxNameOnly()
         {
             Assert.Equal("1", _f.LivingRoom["APPLETVFOUND"]);
             Assert.Equal("1", _f.Bedroom["APPLETVFOUND"]);
@@ -55,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_PairVerifyStartsTheSessionAndResetReconnects()
+        public void PairVerifyStartsTheSessionAndResetReconnects()
         {
             Assert.Equal("1", _f.LivingRoom["APPLETVCONNECTED"]);
             Assert.Equal("1", _f.LivingRoom["APPLETVVERIFIED"]);
@@ -70,7 +70,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_AHeldKeyIsSentDownThenUp()
+        public void AHeldKeyIsSentDownThenUp()
         {
             var before = _f.LivingRoomBox.Log.Count;
             _f.LivingRoom.Set("NAVUP", "1");
@@ -82,7 +82,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_AppsAreListedAndLaunchedByNameWithAnExactMatchFirst()
+        public void AppsAreListedAndLaunchedByNameWithAnExactMatchFirst()
         {
             var apps = _f.LivingRoomBox.Apps.Values.ToList();
             for (var i = 0; i < apps.Count; i++)
@@ -96,7 +96,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_TextIsEnteredReadBackAndCleared()
+        public void TextIsEnteredReadBackAndCleared()
         {
             _f.LivingRoom.Set("TEXTENTRY$", "hello");
             ModuleFixture.Until(() => _f.LivingRoomBox.Text == "hello", 10, "box text");
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_PowerFeedbackFollowsTheBox()
+        public void PowerFeedbackFollowsTheBox()
         {
             _f.LivingRoom.Press("SLEEP");
             _f.LivingRoom.WaitFor("ASLEEPFB", "1", 10);
@@ -127,7 +127,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_NowPlayingFollowsTheBoxItem()
+        public void NowPlayingFollowsTheBoxItem()
         {
             Assert.Equal("Harbour Lights", _f.LivingRoom["NOWPLAYINGTITLE$"]);
             Assert.Equal("0:04:05", _f.LivingRoom["NOWPLAYINGDURATION$"]);
@@ -141,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J9_TheArtworkUrlServesTheBoxImage()
+        public async Task TheArtworkUrlServesTheBoxImage()
         {
             var url = _f.LivingRoom["NOWPLAYINGIMAGEURL$"];
             Assert.Matches(@"^http://[\d.]+:18091/living-room/NowPlaying\.jpg$", url);
@@ -153,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_AnEmptyKeyAsksTheServiceAndWorksInItsTrialAndTheFileIsReRead()
+        public void AnEmptyKeyAsksTheServiceAndWorksInItsTrialAndTheFileIsReRead()
         {
             Assert.Equal("1", _f.Bedroom["TRIALMODEACTIVE"]);
             Assert.NotEqual("1", _f.Bedroom["LICENCEKEYOK"]);
@@ -166,7 +166,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_DebugLinesFollowEnableDebug()
+        public void DebugLinesFollowEnableDebug()
         {
             _f.LivingRoom.Set("ENABLEDEBUG", "1");
             // The name of a box that holds braces reaches the debug log as it is.

@@ -188,7 +188,7 @@ namespace Tests
     public sealed class StorageTests
     {
         [Fact]
-        public void J12_GlobalStorageKeepsTypedValuesAndObjects()
+        public void GlobalStorageKeepsTypedValuesAndObjects()
         {
             IStorageManager storage = new CrestronGlobalStorageHelper();
             var when = new DateTime(2026, 12, 13, 10, 30, 0);
