@@ -247,7 +247,7 @@ namespace telbetia
         public IPAddress ServiceIPAddress(string instance)
         {
             var srv = Find<SrvRecord>(RecordType.Service, instance);
-            var address = srv == null ? null : Find<DataRecord>(RecordType.A, NameText(srv.data));
+            var address = srv == null ? null : Find<DataRecord>(RecordType.A, NameText(srv.target));
             return address == null || address.Payload.Length != 4 ? null : new IPAddress(address.Payload);
         }
 

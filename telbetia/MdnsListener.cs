@@ -11,7 +11,7 @@ namespace telbetia
 {
     internal static class MdnsListener
     {
-        static EventHandler<ServiceRecord> _update;
+        static EventHandler<ServiceRecord> _serviceFound;
 
         static byte[] _buffer;
         static UDPServer _server;
@@ -22,30 +22,30 @@ namespace telbetia
         static readonly byte[] _mdnsPrefix = Encoding.ASCII.GetBytes("companion-link");
         static byte[] _localMac;
 
-        static EventHandler<MdnsLogEventArgs> _debug;
+        static EventHandler<MdnsLogEventArgs> _log;
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddServiceListener(EventHandler<ServiceRecord> handler)
         {
-            _update += handler;
+            _serviceFound += handler;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RemoveServiceListener(EventHandler<ServiceRecord> handler)
         {
-            _update -= handler;
+            _serviceFound -= handler;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddLogListener(EventHandler<MdnsLogEventArgs> handler)
         {
-            _debug += handler;
+            _log += handler;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RemoveLogListener(EventHandler<MdnsLogEventArgs> handler)
         {
-            _debug -= handler;
+            _log -= handler;
         }
 
         internal sealed class MdnsLogEventArgs : EventArgs
@@ -60,7 +60,7 @@ namespace telbetia
 
         static void ServerDebug(string format, object[] arg)
         {
-            var handler = _debug;
+            var handler = _log;
             if (handler != null) { var evt = new MdnsLogEventArgs(); evt.SetMessage(String.Format(format, arg)); handler(null, evt); }
         }
 
@@ -203,7 +203,7 @@ namespace telbetia
 
                             try
                             {
-                                var handler = _update;
+                                var handler = _serviceFound;
                                 if (handler != null) { handler(null, reportingDevice); }
                             }
                             catch (Exception ex)

@@ -7,8 +7,8 @@ namespace telbetia
 {
     internal sealed class ServiceRecord : EventArgs, IEquatable<ServiceRecord>
     {
-        string _name;
-        string _service;
+        string _label;
+        string _domain;
         ushort _port;
         IPAddress _ip;
         Dictionary<string, string> _properties;
@@ -43,22 +43,22 @@ namespace telbetia
 
         public string GetLabel()
         {
-            return _name;
+            return _label;
         }
 
-        void SetLabel(string name)
+        void SetLabel(string label)
         {
-            _name = name;
+            _label = label;
         }
 
         public string GetDomain()
         {
-            return _service;
+            return _domain;
         }
 
-        void SetDomain(string service)
+        void SetDomain(string domain)
         {
-            _service = service;
+            _domain = domain;
         }
 
         public ushort GetPort()

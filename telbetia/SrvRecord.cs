@@ -9,10 +9,10 @@ namespace telbetia
         public ushort priority;
         public ushort weight;
         public ushort port;
-        public byte[] data;
+        public byte[] target;
 
-        public SrvRecord(byte[] query, ushort port, byte[] cname)
-            : base(query)
+        public SrvRecord(byte[] name, ushort port, byte[] target)
+            : base(name)
         {
             // Defaults
             Type = RecordType.Service;
@@ -21,7 +21,7 @@ namespace telbetia
             priority = 0;
             weight = 0;
             this.port = port;
-            data = cname;
+            this.target = target;
         }
     }
 }
