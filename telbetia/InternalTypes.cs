@@ -167,11 +167,12 @@ namespace telbetia
         }
 
         /// <summary>
-        /// Extracts a key from data under key, then expands it with info to a fixed 32 bytes.
+        /// Extracts a key from the secret under the salt, then expands it with info to a fixed 32
+        /// bytes.
         /// </summary>
-        public static byte[] DeriveKey(byte[] key, byte[] info, byte[] data)
+        public static byte[] DeriveKey(byte[] salt, byte[] info, byte[] secret)
         {
-            byte[] pseudoRandomKey = KeyDerivation.ComputeHmac(key, data);
+            byte[] pseudoRandomKey = KeyDerivation.ComputeHmac(salt, secret);
             return KeyDerivation.Expand(pseudoRandomKey, info, 32);
         }
     }

@@ -20,23 +20,23 @@ namespace telbetia
                 throw new Exception("Not a now-playing plist");
 
             var info = new NowPlayingInfo();
-            var invoke = ResolveReference(root["root"], objects) as PlistDictionary;
+            var item = ResolveReference(root["root"], objects) as PlistDictionary;
 
-            if (invoke == null)
+            if (item == null)
                 return info;
 
-            info.Identifier = ResolveString(invoke, "identifier", objects);
-            info.CaptionsEnabled = ResolveBool(invoke, "captionsEnabled", objects);
-            info.ExpectsTimedMetadata = ResolveBool(invoke, "expectsTimedMetadata", objects);
-            info.HasValidCaptionOptions = ResolveBool(invoke, "hasValidCaptionOptions", objects);
-            info.ImageDataIsPlaceholder = ResolveBool(invoke, "imageDataIsPlaceholder", objects);
-            info.ImageData = ResolveData(invoke, "imageData", objects);
-            info.RawTimedMetadata = ResolveData(invoke, "rawTimedMetadata", objects);
-            info.PlaybackRate = ResolveDouble(invoke, "playbackRate", objects);
-            info.PlaybackState = ResolveInt(invoke, "playbackState", objects);
-            info.PlayerIdentifier = ResolveString(invoke, "playerIdentifier", objects);
+            info.Identifier = ResolveString(item, "identifier", objects);
+            info.CaptionsEnabled = ResolveBool(item, "captionsEnabled", objects);
+            info.ExpectsTimedMetadata = ResolveBool(item, "expectsTimedMetadata", objects);
+            info.HasValidCaptionOptions = ResolveBool(item, "hasValidCaptionOptions", objects);
+            info.ImageDataIsPlaceholder = ResolveBool(item, "imageDataIsPlaceholder", objects);
+            info.ImageData = ResolveData(item, "imageData", objects);
+            info.RawTimedMetadata = ResolveData(item, "rawTimedMetadata", objects);
+            info.PlaybackRate = ResolveDouble(item, "playbackRate", objects);
+            info.PlaybackState = ResolveInt(item, "playbackState", objects);
+            info.PlayerIdentifier = ResolveString(item, "playerIdentifier", objects);
 
-            var metaInfo = ResolveReference(invoke["metadata"], objects) as PlistDictionary;
+            var metaInfo = ResolveReference(item["metadata"], objects) as PlistDictionary;
 
             if (metaInfo != null)
             {
@@ -78,7 +78,7 @@ namespace telbetia
             if (uid == null)
                 return info;
 
-            int offset = uid.GetData();
+            int offset = uid.GetValue();
 
             if (offset < 0 || offset >= objects.Count())
                 return null;

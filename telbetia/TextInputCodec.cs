@@ -13,7 +13,7 @@ namespace telbetia
         {
             var uid = value as UidValue;
             var objects = document["$objects"] as PlistArray;
-            return uid == null || objects == null || uid.GetData() >= objects.Count() ? value : objects[uid.GetData()];
+            return uid == null || objects == null || uid.GetValue() >= objects.Count() ? value : objects[uid.GetValue()];
         }
 
         static PlistNode Top(PlistDocument document, string key)

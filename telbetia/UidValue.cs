@@ -38,7 +38,7 @@ namespace telbetia
         /// <summary>
         /// Creates a <see cref="System.Int32"/> that is the integer value of this UID
         /// </summary>
-        public new int GetData() {
+        public int GetValue() {
             var value = 0;
             foreach (var b in base.GetData())
             {
@@ -49,7 +49,7 @@ namespace telbetia
         }
         public override string ToString()
         {
-            return string.Format("[{0}]", GetData());
+            return string.Format("[{0}]", GetValue());
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Tests
 
             var parsed = PropertyListCodec.Parse(PropertyListCodec.Serialize(document));
             Assert.True(parsed.GetRoot().Equals(document.GetRoot()));
-            Assert.Equal(7, ((UidValue)((PlistArray)parsed["list"])[0]).GetData());
+            Assert.Equal(7, ((UidValue)((PlistArray)parsed["list"])[0]).GetValue());
             Assert.Throws<FormatException>(() => PropertyListCodec.Parse(new byte[40]));
 
             // The root {"a": 1} with its value pointed back at the root is refused, not read forever.
@@ -158,10 +158,10 @@ namespace Tests
             var session = Guid.NewGuid().ToByteArray();
             var archive = PropertyListCodec.Parse(PropertyListCodec.Serialize(TextInputCodec.CreateTextChange(session, "hi")));
             var objects = (PlistArray)archive["$objects"];
-            var operations = (PlistDictionary)objects[((UidValue)((PlistDictionary)archive["$top"])["textOperations"]).GetData()];
-            var uuid = (PlistDictionary)objects[((UidValue)operations["targetSessionUUID"]).GetData()];
+            var operations = (PlistDictionary)objects[((UidValue)((PlistDictionary)archive["$top"])["textOperations"]).GetValue()];
+            var uuid = (PlistDictionary)objects[((UidValue)operations["targetSessionUUID"]).GetValue()];
             Assert.Equal(session, ((ByteBuffer)uuid["NS.uuidbytes"]).GetData());
-            Assert.Equal("hi", ((ValueNode<string>)objects[((UidValue)operations["textToAssert"]).GetData()]).GetValue());
+            Assert.Equal("hi", ((ValueNode<string>)objects[((UidValue)operations["textToAssert"]).GetValue()]).GetValue());
         }
     }
 
