@@ -91,7 +91,7 @@ namespace Zenvatix.SimplSharp
 
             // A null string gives default(T), which is null for these reference types.
             if (stringValue != null)
-                return (T)JsonConvert.DeserializeObject<T>(stringValue);
+                return JsonConvert.DeserializeObject<T>(stringValue);
             
             return default(T);
         }
@@ -167,7 +167,6 @@ namespace Zenvatix.SimplSharp
         /// </summary>
         public void Set(AStorableObject value)
         {
-            var type = value.GetType();
             SetObject(value.StoreKey, value);
         }
 
